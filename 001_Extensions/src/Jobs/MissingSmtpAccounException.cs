@@ -1,0 +1,10 @@
+using System;
+
+namespace TalleLix.Jobs
+{
+	public class MissingSmtpAccounException : Exception
+	{
+		public MissingSmtpAccounException()
+		{ }
+	}
+}

@@ -1,0 +1,7 @@
+namespace WinLineServerClient.Interfaces
+{
+    public interface IWinLineServerClientFactory
+    {
+        IWinLineServerClient CreateClient();
+    }
+}
