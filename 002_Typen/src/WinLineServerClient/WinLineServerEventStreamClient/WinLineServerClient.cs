@@ -1,4 +1,3 @@
-using EWL.MesoXPO.Models.GS;
 using RestSharp;
 using System;
 using System.Collections.Concurrent;
