@@ -1,5 +1,5 @@
 using DevExpress.Xpo;
-using AlvotiaXPO.Models;
+using MesoXPO.Models;
 using System;
 using System.Linq;
 

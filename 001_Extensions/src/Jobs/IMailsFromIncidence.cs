@@ -3,11 +3,11 @@ using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
 using DevExpress.Xpo.DB.Exceptions;
 using eMail.BusinessObjects;
-using AlvotiaWorker.Module.BusinessObjects;
+using MesoWorker.Module.BusinessObjects;
 using TalleLix.Extensions;
 using TalleLix.Models;
 using TalleLix.Services;
-using AlvotiaXPO.Models;
+using MesoXPO.Models;
 using Serilog;
 using System;
 using System.Collections.Concurrent;
@@ -20,7 +20,7 @@ namespace TalleLix.Jobs
 {
     public interface IMailsFromIncidence
     {
-        Task<(Dictionary<MailData, Exception>, bool)> CreateMailsFromIncidence(
+        Task<(Dictionary<MailData, Exception> MailsWithErrors, bool MissingRecipients)> CreateMailsFromIncidence(
               ISmtpAccount smtpAccount
             , CrmIncidencesUndSchritte incidence
             , MailSettings workflowMailSettings

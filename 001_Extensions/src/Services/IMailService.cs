@@ -7,6 +7,6 @@ namespace TalleLix.Services
 {
     public interface IMailService
     {
-        Task<bool> SendAsync(ISmtpAccount smtpAccount, MailData mailData, CancellationToken ct);
+        Task<bool> SendAsync(ISmtpAccount smtpAccount, MailData mailData, CancellationToken ct = default);
     }
 }

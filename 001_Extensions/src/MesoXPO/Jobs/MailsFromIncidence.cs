@@ -56,7 +56,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 		_sysUow = sysUow;
 	}
 	
-	public async Task<(Dictionary<MailData, Exception> Mails,bool SendingAllowed)> CreateMailsFromIncidence(ISmtpAccount smtpAccount,CrmIncidencesUndSchritte incidence,
+	public async Task<(Dictionary<MailData, Exception> MailsWithErrors,bool MissingRecipients)> CreateMailsFromIncidence(ISmtpAccount smtpAccount,CrmIncidencesUndSchritte incidence,
 		MailSettings workflowMailSettings,
 		RichTextMailMergeData? mailMergeTemplate = null,string? winlinePath=null)
 	{
@@ -828,7 +828,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 			
 			Firstline = mailText?.Split(Environment.NewLine)[0], 
 			Datum = DateTime.Now,// Datum und Zeit
-			Groupkey = mesoUow.Query<Postausgangsbuch>().Max(p => p.Groupkey) + 1 //Gruppen nummer für mehrere e-mails
+			Groupkey = (mesoUow.Query<Postausgangsbuch>().Max(p => (int?)p.Groupkey) ?? 0) + 1 //Gruppen nummer für mehrere e-mails
 			, Mesocomp = mesocomp, Mesoyear = dataLayer.MesoYear, Mesobin = Encoding.ASCII.GetBytes(ConvertMimeMessageToRtf(mailToSend.ToMimeMessage(smtpAccount)))
 		};
         await mesoUow.CommitChangesAsync();

@@ -2,8 +2,8 @@ using System;
 using DevExpress.Xpo;
 using Microsoft.Extensions.Logging;
 using TalleLix.Extensions;
-using AlvotiaXPO;
-using AlvotiaXPO.Models.Base;
+using MesoXPO;
+using MesoXPO.Models.Base;
 
 namespace TalleLix.Jobs
 {

@@ -1,0 +1,8 @@
+namespace MesoXPO.Models.Enums
+{
+    public enum MesoPropertyTypeEnum
+    {
+        Text,
+        CheckBox
+    }
+}
