@@ -111,7 +111,9 @@ namespace DevExpress.XtraRichEdit
             return rtf.ToString();
         }
 
-        public void Dispose() => GC.SuppressFinalize(this);
+        public void Dispose()
+        {
+        }
     }
 }
 

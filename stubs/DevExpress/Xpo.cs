@@ -125,7 +125,8 @@ public class Session(IDataLayer dataLayer) : IDisposable
 
     public Task<T> GetObjectByKeyAsync<T>(object key) => Task.FromResult((T)GetObjectByKey(typeof(T), key)!);
 
-    /// <summary>Runs the (T-SQL) query and returns the objects of the keys in its first column, in their order.</summary>
+    /// <summary>Runs the (T-SQL) query and returns the objects of the keys in its first column, in their order
+    /// (objects the session already holds are returned as they are, whatever <paramref name="reload"/> says).</summary>
     public ICollection GetObjectsByKeyFromQuery(XPClassInfo classInfo, bool reload, string queryString)
     {
         var keyType = classInfo.KeyProperty.Property.PropertyType;
@@ -192,7 +193,10 @@ public class Session(IDataLayer dataLayer) : IDisposable
     private static readonly IEqualityComparer<object?> StructuralComparer =
         EqualityComparer<object?>.Create((a, b) => StructuralComparisons.StructuralEqualityComparer.Equals(a, b));
 
-    public virtual void Dispose() => GC.SuppressFinalize(this);
+    /// <summary>Nothing to release: a connection is opened for each statement.</summary>
+    public void Dispose()
+    {
+    }
 }
 
 public class UnitOfWork(IDataLayer dataLayer) : Session(dataLayer)
