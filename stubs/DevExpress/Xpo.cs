@@ -89,15 +89,18 @@ public sealed class SimpleDataLayer(SqliteStore store) : IDataLayer
 
 public static class XpoDefault
 {
-    /// <summary>Opens the SQLite file named by the connection string's Data Source; creates the missing tables.</summary>
-    public static IDataLayer GetDataLayer(string connectionString, AutoCreateOption autoCreateOption)
-    {
-        var store = new SqliteStore(connectionString);
-        var layer = new SimpleDataLayer(store);
-        if (autoCreateOption != AutoCreateOption.SchemaAlreadyExists)
-            store.UpdateSchema(layer.Dictionary);
-        return layer;
-    }
+    private static readonly ConcurrentDictionary<string, IDataLayer> DataLayers = new();
+
+    /// <summary>Opens the SQLite file named by the connection string's Data Source and creates the missing tables,
+    /// once per connection string: later calls get the same data layer.</summary>
+    public static IDataLayer GetDataLayer(string connectionString, AutoCreateOption autoCreateOption) =>
+        DataLayers.GetOrAdd(connectionString, _ =>
+        {
+            var layer = new SimpleDataLayer(new SqliteStore(connectionString));
+            if (autoCreateOption != AutoCreateOption.SchemaAlreadyExists)
+                layer.Store.UpdateSchema(layer.Dictionary);
+            return layer;
+        });
 }
 
 public class Session(IDataLayer dataLayer) : IDisposable

@@ -17,6 +17,8 @@ public static class WinLineServerApp
         var sessions = new ConcurrentDictionary<string, string>();
         var records = new ConcurrentDictionary<(string Template, string Key), string>();
         string[] methods = ["GET", "POST"];
+        bool Live(string? session) => session != null && sessions.ContainsKey(session);
+        var refused = Results.Text("Error: session is not valid", statusCode: 401);
 
         app.MapMethods("/ewlservice/login", methods, (HttpRequest request) =>
         {
@@ -28,13 +30,13 @@ public static class WinLineServerApp
             return Results.Text($"Success.Session={id}");
         });
         app.MapMethods("/ewlservice/test", methods, (string? session) =>
-            Results.Text(session != null && sessions.ContainsKey(session) ? "Success" : "Error: session is not valid"));
+            Results.Text(Live(session) ? "Success" : "Error: session is not valid"));
         app.MapMethods("/ewlservice/logout", methods, (string? session) =>
             Results.Text(session != null && sessions.TryRemove(session, out _) ? "Success" : "Error: session is not valid"));
 
         app.MapMethods("/ewlservice/import", methods, (string? session, string? vorlage, string? data, int? actioncode) =>
         {
-            if (session == null || !sessions.ContainsKey(session)) return Results.Text("Error: session is not valid", statusCode: 401);
+            if (!Live(session)) return refused;
             var details = new List<XElement>();
             foreach (var record in (data ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
@@ -55,7 +57,7 @@ public static class WinLineServerApp
 
         app.MapMethods("/ewlservice/export", methods, (string? session, string? vorlage, string? key) =>
         {
-            if (session == null || !sessions.ContainsKey(session)) return Results.Text("Error: session is not valid", statusCode: 401);
+            if (!Live(session)) return refused;
             if (!records.TryGetValue((vorlage ?? "", key ?? ""), out var record))
                 return Results.Text($"No record {key} for template {vorlage}");
             var export = new XElement("Export", new XElement("Vorlage", vorlage), new XElement("Key", key), new XElement("Data", record));
