@@ -12,7 +12,7 @@ public class MailWorkerRuleTests
     {
         using var w = new Worker();
         w.Contact(1, "anna@example.com").Briefanrede = "Liebe Anna,";
-        _ = new Adresse(w.Uow) { Mesocomp = "500", Kontonummer = "D100", NatPerson = 1, Anrede = "Herr", Nachname = "Kunde", EMailAdresse = "kunde@example.com" };
+        _ = new Adresse(w.Uow) { Mesocomp = "500", Kontonummer = "D100", NatPerson = 1, Anrede = "Frau", Nachname = "Kunde", EMailAdresse = "kunde@example.com" };
         _ = new FaktStamm(w.Uow) { Mesocomp = "500", Kontonummer = "D100", RechnungsversandEMailAdresse = "rechnung@example.com" };
         _ = new Vertreterstamm(w.Uow) { Mesocomp = "500", Nummer = 3, Vertretername = "Vera Vertreter", EMail = "keine-adresse" };
         var incidence = w.Incidence(1001, 1);
@@ -29,7 +29,7 @@ public class MailWorkerRuleTests
         var byRecipient = mails.ToDictionary(m => m.Key.To.Single());
         Assert.Equal(["anna@example.com", "keine-adresse", "kunde@example.com", "rechnung@example.com", "static@example.com", "zusatz@example.com"], byRecipient.Keys.Order());
         Assert.Contains("Liebe Anna,", byRecipient["anna@example.com"].Key.Body);
-        Assert.All(["kunde@example.com", "rechnung@example.com", "zusatz@example.com"], r => Assert.Contains("Sehr geehrter Herr Kunde,", byRecipient[r].Key.Body));
+        Assert.All(["kunde@example.com", "rechnung@example.com", "zusatz@example.com"], r => Assert.Contains("Sehr geehrte Frau Kunde,", byRecipient[r].Key.Body));
         Assert.Contains("Vera Vertreter", byRecipient["keine-adresse"].Key.Body);
         Assert.Contains("Invalid eMail-Address keine-adresse", byRecipient["keine-adresse"].Value.Message);
         Assert.Contains("Sehr geehrte Damen und Herren,", byRecipient["static@example.com"].Key.Body);
@@ -48,6 +48,12 @@ public class MailWorkerRuleTests
         var (mail, _) = Assert.Single((await w.Create(w.Incidence(1002))).MailsWithErrors);
         Assert.Equal(("bernd@example.com", 2), (mail.To.Single(), mail.ContactId));
         Assert.Contains("Sehr geehrter Herr Huber,", mail.Body);
+
+        // the default salutation for a contact without a first name
+        s.DefaultSalutation = "Guten Tag,";
+        w.Contact(4, "ohne.vorname@example.com").Vorname = null;
+        (mail, _) = Assert.Single((await w.Create(w.Incidence(1003, 4))).MailsWithErrors);
+        Assert.Contains("Guten Tag,", mail.Body);
     }
 
     [Fact]
@@ -60,9 +66,9 @@ public class MailWorkerRuleTests
         w.Contact(1, "anna@example.com");
         void Incidence(int id, params (int Eigenschaft, int Key)[] properties)
         {
-            w.Incidence(id, 1);
+            var incidence = w.Incidence(id, 1);
             foreach (var (eigenschaft, key) in properties)
-                _ = new Eigenschaftswert(w.Uow) { Mesocomp = "500", Objektkey = $"i{id}", Eigenschaft = eigenschaft, Key = key };
+                _ = new Eigenschaftswert(w.Uow) { Mesocomp = "500", Objektkey = incidence.Mesokey, Eigenschaft = eigenschaft, Key = key };
         }
         Incidence(1001, (10, 0), (20, 1));
         Incidence(1002, (20, 1));
@@ -73,44 +79,50 @@ public class MailWorkerRuleTests
     }
 
     [Fact]
-    public async Task Smtp_account_choice_and_missing_account()
+    public async Task Fetch_date_since_wins_over_after()
     {
         using var w = new Worker();
+        (w.Settings.FetchWorkflowsSinceActive, w.Settings.FetchWorkflowsSince) = (true, TimeSpan.FromDays(1));
+        (w.Settings.FetchWorkflowsAfterActive, w.Settings.FetchWorkflowsAfter) = (true, DateTime.Now.AddDays(-5));
+        var afterOnly = w.NewMailSettings();
+        (afterOnly.FetchWorkflowsAfterActive, afterOnly.FetchWorkflowsAfter) = (true, DateTime.Now.AddDays(-5));
+        w.Workflow(8, w.NewSetting(w.Company, afterOnly, 2));
         w.Contact(1, "anna@example.com");
-        SmtpAccount Account(string name) => new(w.Uow) { Name = name, Host = "127.0.0.1", Port = w.Port };
-        (w.Link.UseSmtpAcount, w.Setting.UseSmtpAcount, w.Company.UseSmtpAcount) = (Account("Workflow"), Account("Setting"), Account("Company"));
-        Action[] unset = [() => w.Link.UseSmtpAcount = null, () => w.Setting.UseSmtpAcount = null, () => w.Company.UseSmtpAcount = null, () => w.Account.DefaultAccount = false];
-        string[] expected = ["Workflow", "Setting", "Company", "Standard"];
-        for (int i = 0; i < expected.Length; i++)
+        foreach (var workflow in new[] { 7, 8 })
         {
-            w.Incidence(1001 + i, 1);
-            await w.Run();
-            Assert.Equal(expected[i], w.Rows<MailJournal>().Single(j => j.IncidenceId == 1001 + i).SentWithAccount?.Name);
-            unset[i]();
+            w.Incidence(1001, 1, DateTime.Now.AddDays(-10), workflow: workflow);
+            w.Incidence(1002, 1, DateTime.Now.AddDays(-3), workflow: workflow);
+            w.Incidence(1003, 1, DateTime.Now.AddHours(-1), workflow: workflow);
         }
-        w.Incidence(1005, 1);
         await w.Run();
-        Assert.Equal(4, w.Smtp.ReceivedEmailCount);
-        Assert.DoesNotContain(w.Rows<MailJournal>(), j => j.IncidenceId == 1005);
+        Assert.Equal([(7, 1003), (8, 1002), (8, 1003)], w.Rows<MailJournal>().Select(j => (j.WorkflowNumber, j.IncidenceId)).Order());
     }
 
     [Fact]
-    public async Task Fetch_date_and_criteria_filter()
+    public async Task Criteria_filters_narrow_incidences_and_steps()
     {
         using var w = new Worker();
-        w.Contact(1, "anna@example.com");
-        w.Incidence(1001, 1, DateTime.Now.AddDays(-10), "alt");
-        w.Incidence(1002, 1, DateTime.Now.AddHours(-1), "neu und wichtig");
-        w.Incidence(1003, 1, DateTime.Now.AddHours(-2), "neu");
-        (w.Settings.FetchWorkflowsSinceActive, w.Settings.FetchWorkflowsSince) = (true, TimeSpan.FromDays(1));
         w.Setting.Filter = new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] Like '%wichtig%' And [Datum] > #2020-01-01#" };
+        w.Workflow(8, w.NewSetting(w.Company, w.Settings, 2)).LinkSettings.Filter =
+            new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] Like 'Drucker%'" };
+        w.Workflow(9, w.NewSetting(w.Company, w.Settings, 3)).LinkSettings.Filter =
+            new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] = 'A' Or [Kurzbeschreibung] = 'B'" };
+        w.Contact(1, "anna@example.com");
+        w.Incidence(1001, 1, text: "wichtig");
+        w.Incidence(1002, 1, new DateTime(2019, 1, 1), "wichtig");
+        w.Incidence(1003, 1, text: "normal");
+        w.Incidence(0, 1, step: 5, text: "Aktion wichtig");
+        w.Incidence(0, 1, step: 6, text: "Aktion");
+        w.Incidence(2001, 1, workflow: 8);
+        w.Incidence(2002, 1, text: "Rechnung", workflow: 8);
+        w.Incidence(3001, 1, text: "A", workflow: 9);
+        w.Incidence(3002, 1, text: "B", workflow: 9);
+        w.Incidence(3003, 1, text: "C", workflow: 9);
         await w.Run();
-        Assert.Equal([1002], w.Rows<MailJournal>().Select(j => j.IncidenceId));
+        await w.Run();
 
-        w.Setting.Filter = null;
-        (w.Settings.FetchWorkflowsSinceActive, w.Settings.FetchWorkflowsAfterActive, w.Settings.FetchWorkflowsAfter) = (false, true, DateTime.Now.AddDays(-5));
-        await w.Run();
-        Assert.Equal([1002, 1003], w.Rows<MailJournal>().Select(j => j.IncidenceId).Order());
+        Assert.Equal([(0, 5), (1001, 1), (2001, 1), (3001, 1), (3002, 1)], w.Rows<MailJournal>().Select(j => (j.IncidenceId, j.StepNumber)).Order());
+        Assert.Equal(5, w.Smtp.ReceivedEmailCount);
     }
 
     [Fact]
@@ -118,23 +130,28 @@ public class MailWorkerRuleTests
     {
         using var w = new Worker();
         w.Contact(1, "anna@example.com");
-        foreach (var (id, name, file, form, voucher) in new[] { (1, "Foto", "a1.bin", 5, 0), (2, "Lieferschein.pdf", "a2.pdf", 6, 0), (3, "Rechnung.pdf", "r.pdf", 8, 77), (4, "Fehlt.pdf", "fehlt.pdf", 5, 0) })
+        foreach (var (id, name, file, form, voucher) in new[] { (1, "Foto", "a1.bin", 5, 0), (2, "Lieferschein.pdf", "a2.pdf", 6, 0), (3, "Rechnung.pdf", "r.pdf", 8, 77),
+                     (4, "Fehlt.pdf", "fehlt.pdf", 5, 0), (5, "Bericht.docx", "b.docx", 7, 0) })
         {
             _ = new Archivdokument(w.Uow) { Id = id, Mesocomp = "500", Dateiname = name, Dateipfad = file, Dokumentenid = voucher };
-            _ = new ArchivBeschlagwortung(w.Uow) { DokumentId = id, Formulartyp = form };
+            _ = new ArchivBeschlagwortung(w.Uow) { Id = id, DokumentId = id, Formulartyp = form };
             if (id != 4) File.WriteAllBytes(Path.Combine(w.Dir, file), [(byte)id]);
         }
-        foreach (var (step, archiveId, name) in new[] { (0, "1", "Foto"), (1, "2", "Lieferschein.pdf"), (0, "4", "Fehlt.pdf") })
+        foreach (var (step, archiveId, name) in new[] { (0, "1", "Foto"), (1, "2", "Lieferschein.pdf"), (0, "4", "Fehlt.pdf"), (2, "5", "Bericht") })
             _ = new CrmUpload(w.Uow) { Mesocomp = "500", IncidenceId = 1001, Stepnummer = step, SpeicherortInfo = archiveId, Dateiname = name };
         _ = new Beleg(w.Uow) { Mesocomp = "500", IncidenceId = 1001, Datum = DateTime.Now, Dokumentenid = 77 };
-        var incidence = w.Incidence(1001, 1);
+        var incidence = w.Incidence(1001, 1, step: 2);
         var s = w.Settings;
         async Task<string[]?> Attachments() => (await w.Create(incidence)).MailsWithErrors.Keys.SingleOrDefault()?.Attachments.Keys.Order().ToArray();
 
         (s.IncludeAttachements, s.AttachementsFromStep) = (true, WorkflowStepSelectionEnum.Initial);
         Assert.Equal(["Foto.pdf"], await Attachments());
-        (s.AttachementsFromStep, s.FilterArchiveFormIds) = (WorkflowStepSelectionEnum.All, "6");
+        s.AttachementsFromStep = WorkflowStepSelectionEnum.AfterClosed;
+        Assert.Equal(["Bericht.pdf"], await Attachments());
+        s.AttachementsFromStep = WorkflowStepSelectionEnum.AfterReopen;
         Assert.Equal(["Lieferschein.pdf"], await Attachments());
+        (s.AttachementsFromStep, s.FilterArchiveFormIds) = (WorkflowStepSelectionEnum.All, "6,7");
+        Assert.Equal(["Bericht.pdf", "Lieferschein.pdf"], await Attachments());
         (s.FilterArchiveFormIds, s.SkipIfArchiveFormAttatchmentIsMissing) = ("9", true);
         Assert.Null(await Attachments());
         (s.IncludeAttachements, s.SkipIfArchiveFormAttatchmentIsMissing, s.IncludeVoucherAttachements, s.FilterVoucherAttachementsArchiveFormIds) = (false, false, true, "8");
@@ -158,9 +175,9 @@ public class MailWorkerRuleTests
             Mesocomp = "500", Textbausteinnummer = 2, Kurzbeschreibung = "Fall {{Id:00000}} vom {UserColumn:33:dd.MM.yy}",
             Textbaustein = @"{\rtf1\ansi \{UserColumn:33:yyyy-MM-dd\} \{UserColumn:34:0.00\} \{Property:10\} \{\{Datum:dd.MM.yyyy\}\} \{\{Kunde.Kontonummer\}\} \{Image:logo.png|alt=Logo|width=120\}\par}"
         };
-        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = "i1001", Spalte = 33, Datum = new DateTime(2026, 3, 4) };
-        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = "i1001", Spalte = 34, Zahl = 12.5m };
-        _ = new Eigenschaftswert(w.Uow) { Mesocomp = "500", Objektkey = "i1001", Eigenschaft = 10, Wert = "Premium" };
+        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = "500-1001-1-7", Spalte = 33, Datum = new DateTime(2026, 3, 4) };
+        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = "500-1001-1-7", Spalte = 34, Zahl = 12.5m };
+        _ = new Eigenschaftswert(w.Uow) { Mesocomp = "500", Objektkey = "500-1001-1-7", Eigenschaft = 10, Wert = "Premium" };
         _ = new Grafiken(w.Uow) { Dateiname = "logo.png", Mesobin = [1, 2, 3] };
 
         var (mail, _) = Assert.Single((await w.Create(w.Incidence(1001, 1))).MailsWithErrors);

@@ -1,52 +1,35 @@
-using System.Globalization;
 using System.Text;
 using DevExpress.Persistent.BaseImpl;
 using eMail.BusinessObjects;
 using MesoWorker.Module.BusinessObjects;
 using MesoXPO.Models;
-using MesoXPO.Models.Enums;
-using Microsoft.Extensions.Configuration;
+using MesoXPO.Models.SystemData;
 using Microsoft.Extensions.DependencyInjection;
 using Quartz;
-using TalleLix.Extensions;
 using TalleLix.Jobs;
 using Xunit;
 
 public class MailWorkerTests
 {
     [Fact]
-    public async Task Quartz_registers_the_job_from_configuration()
+    public async Task Quartz_registers_the_job_from_the_arguments()
     {
-        using var w = new Worker("--Quartz:MailWorkerJob:startnow=true", "--Quartz:MailWorkerJob:enabled=true");
-        var scheduler = await w.Host.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
-        var triggers = await scheduler.GetTriggersOfJob(new JobKey("MailWorkerJob"));
-        await scheduler.Shutdown();
-        Assert.Equal(["MailWorkerJob-startnow", "MailWorkerJob-trigger"], triggers.Select(t => t.Key.Name).Order());
-        Assert.Equal("0 0 3 * * ?", triggers.OfType<ICronTrigger>().Single().CronExpressionString);
-    }
-
-    [Fact]
-    public async Task Quartz_enabled_startnow_and_missing_cron()
-    {
-        async Task<string[]?> Triggers(string enabled, string startnow)
+        async Task<string[]> Triggers(params string[] args)
         {
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["Quartz:MailWorkerJob:scheduler"] = "0 0 3 * * ?", ["Quartz:MailWorkerJob:enabled"] = enabled, ["Quartz:MailWorkerJob:startnow"] = startnow
-            }).Build();
-            var services = new ServiceCollection().AddLogging();
-            services.AddQuartz(q => { q.SchedulerName = Guid.NewGuid().ToString(); q.AddJobAndTrigger<MailWorkerJob>(config); });
-            var scheduler = await services.BuildServiceProvider().GetRequiredService<ISchedulerFactory>().GetScheduler();
-            var key = new JobKey("MailWorkerJob");
-            var triggers = await scheduler.CheckExists(key) ? (await scheduler.GetTriggersOfJob(key)).Select(t => t.Key.Name).ToArray() : null;
+            // not disposed: Quartz keeps the logger factory of the first host for the schedulers after it
+            var host = MesoWorker.WorkerService.Program.CreateHostBuilder(["--Quartz:MailWorkerJob:scheduler=0 0 3 * * ?", .. args]).Build();
+            var scheduler = await host.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
+            var triggers = await scheduler.GetTriggersOfJob(new JobKey("MailWorkerJob"));
+            var job = await scheduler.GetJobDetail(new JobKey("MailWorkerJob"));
             await scheduler.Shutdown();
-            return triggers;
+            Assert.NotNull(job);
+            return triggers.Select(t => t is ICronTrigger cron ? cron.CronExpressionString! : t.Key.Name).Order().ToArray();
         }
 
-        Assert.Empty((await Triggers("false", "true"))!);
-        Assert.Equal(["MailWorkerJob-trigger"], await Triggers("true", "false"));
-        var noCron = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Quartz:MailWorkerJob:enabled"] = "true" }).Build();
-        var error = Assert.Throws<Exception>(() => new ServiceCollection().AddQuartz(q => q.AddJobAndTrigger<MailWorkerJob>(noCron)));
+        Assert.Equal(["0 0 3 * * ?", "MailWorkerJob-startnow"], await Triggers());
+        Assert.Equal(["0 0 3 * * ?"], await Triggers("--Quartz:MailWorkerJob:startnow=false"));
+        Assert.Empty(await Triggers("--Quartz:MailWorkerJob:enabled=false"));
+        var error = Assert.Throws<Exception>(() => MesoWorker.WorkerService.Program.CreateHostBuilder(["--Quartz:MailWorkerJob:scheduler="]));
         Assert.Contains("No Quartz.NET Cron schedule", error.Message);
     }
 
@@ -62,46 +45,64 @@ public class MailWorkerTests
         await w.Run();
 
         Assert.Equal(["anna@example.com", "bernd@example.com", "fehler@example.com"], w.Received.Select(m => m.To.Mailboxes.Single().Address).Order());
+        var anna = w.Received.Single(m => m.Subject == "Fall 1001");
+        Assert.Equal("service@example.com", anna.From.Mailboxes.Single().Address);
+        Assert.Contains("Sehr geehrte Frau Meier,", anna.HtmlBody);
+        Assert.Contains("Text zu Drucker defekt.", anna.HtmlBody);
         Assert.Contains("Sehr geehrter Herr Huber,", w.Received.Single(m => m.Subject == "Fall 1002").HtmlBody);
         var journal = w.Rows<MailJournal>().OrderBy(j => j.IncidenceId).Select(j => (j.IncidenceId, j.Recipients, j.Sent, j.MissingRecipients, j.SentWithAccount?.Name));
         Assert.Equal([(1001, "anna@example.com", true, false, "Standard"), (1002, "bernd@example.com", true, false, "Standard"), (1003, "fehler@example.com", false, true, "Standard")], journal);
         Assert.Equal([(1001, "anna@example.com", 1), (1002, "bernd@example.com", 1)],
             w.Rows<CrmMailjournal>().OrderBy(j => j.IncidenceId).Select(j => (j.IncidenceId, j.EmailAdresse, j.Erfolgreich)));
 
+        // the same incidence id in another workflow is mailed all the same
+        w.Workflow(8, w.Setting);
+        w.Incidence(1001, 1, workflow: 8);
         await w.Run();
-        Assert.Equal(3, w.Smtp.ReceivedEmailCount);
-        Assert.Equal(3, w.Rows<MailJournal>().Count);
+        await w.Run();
+        Assert.Equal(4, w.Smtp.ReceivedEmailCount);
+        Assert.Equal([7, 7, 7, 8], w.Rows<MailJournal>().Select(j => j.WorkflowNumber).Order());
     }
 
     [Fact]
-    public async Task Mail_from_text_block()
+    public async Task Template_and_smtp_account_from_workflow_setting_company_or_default()
     {
-        using var w = new Worker();
-        w.Contact(1, "anna@example.com");
-        var (mails, missing) = await w.Create(w.Incidence(1001, 1));
-        var (mail, error) = Assert.Single(mails);
-        Assert.Null(error);
-        Assert.False(missing);
-        Assert.Equal(("Fall 1001", 1, "service@example.com"), (mail.Subject, mail.ContactId, w.Received.Single().From.Mailboxes.Single().Address));
-        Assert.Contains("Sehr geehrte Frau Meier,", mail.Body);
-        Assert.Contains("Text zu Drucker defekt.", mail.Body);
-    }
-
-    [Fact]
-    public async Task Mail_from_merge_template()
-    {
-        using var w = new Worker();
-        w.Contact(1, "anna@example.com");
-        var template = new RichTextMailMergeData(w.Uow)
+        string[] accounts = ["Workflow", "Setting", "Company", "Standard"];
+        for (int level = 0; level <= accounts.Length; level++)
         {
-            Name = "Vorlage",
-            Template = Encoding.Latin1.GetBytes(@"{\rtf1\ansi ##Empfaenger##\par Betreff: {\field{\*\fldinst MERGEFIELD Kurzbeschreibung}{\fldrslt \'abKurzbeschreibung\'bb}}\par}")
-        };
-        var (mail, _) = Assert.Single((await w.Create(w.Incidence(1001, 1), template)).MailsWithErrors);
-        Assert.Equal("Drucker defekt", mail.Subject);
-        Assert.Contains("Sehr geehrte Frau Meier,", mail.Body);
-        Assert.Contains("Betreff: Drucker defekt", mail.Body);
-        Assert.DoesNotContain("«", mail.Body);
+            using var w = new Worker();
+            SmtpAccount Account(string name) => new(w.Uow) { Name = name, Host = "127.0.0.1", Port = w.Port };
+            RichTextMailMergeData Template(string name) => new(w.Uow)
+            {
+                Name = name,
+                Template = Encoding.Latin1.GetBytes($@"{{\rtf1\ansi ##Empfaenger##\par Vorlage {name}: {{\field{{\*\fldinst MERGEFIELD Kurzbeschreibung}}{{\fldrslt \'abKurzbeschreibung\'bb}}}}\par}}")
+            };
+            if (level <= 0) (w.Link.UseSmtpAcount, w.Link.MailTemplate) = (Account("Workflow"), Template("Workflow"));
+            if (level <= 1) (w.Setting.UseSmtpAcount, w.Setting.MailTemplate) = (Account("Setting"), Template("Setting"));
+            if (level <= 2) (w.Company.UseSmtpAcount, w.Settings.MailTemplate) = (Account("Company"), Template("Einstellungen"));
+            w.Account.DefaultAccount = level <= 3;
+            w.Contact(1, "anna@example.com");
+            w.Incidence(1001, 1);
+            await w.Run();
+
+            if (level == accounts.Length)
+            {
+                Assert.Equal(0, w.Smtp.ReceivedEmailCount);
+                Assert.Empty(w.Rows<MailJournal>());
+                continue;
+            }
+            var journal = Assert.Single(w.Rows<MailJournal>());
+            Assert.Equal(accounts[level], journal.SentWithAccount?.Name);
+            Assert.Contains("Sehr geehrte Frau Meier,", journal.Body);
+            if (level == 3)
+            {
+                Assert.Equal("Fall 1001", journal.Subject);
+                continue;
+            }
+            Assert.Equal("Drucker defekt", journal.Subject);
+            Assert.Contains($"Vorlage {new[] { "Workflow", "Setting", "Einstellungen" }[level]}: Drucker defekt", journal.Body);
+            Assert.DoesNotContain("«", journal.Body);
+        }
     }
 
     [Fact]
@@ -123,17 +124,22 @@ public class MailWorkerTests
     }
 
     [Fact]
-    public async Task Protocol_writes_a_row_per_recipient_and_an_error_mail()
+    public async Task Failed_mail_is_journaled_and_reported_to_the_error_recipients()
     {
         using var w = new Worker();
-        var incidence = w.Incidence(1001);
-        w.Uow.CommitChanges();
-        await w.Service.ProtokolliereMailversand(incidence, w.Account, w.Settings, ["a@example.com", "b@example.com"], new Exception("SMTP kaputt"));
+        w.Settings.StaticSenderAddress = null;
+        _ = new Benutzer(w.Uow) { Nummer = 2, Name = "Ohne Adresse" };
+        w.Contact(1, "anna@example.com");
+        w.Incidence(1001, 1).Erstellernummer = 2;
+        await w.Run();
 
-        Assert.Equal([("a@example.com", 0), ("b@example.com", 0)], w.Rows<CrmMailjournal>().Select(j => (j.EmailAdresse, j.Erfolgreich)).Order());
+        var journal = Assert.Single(w.Rows<MailJournal>());
+        Assert.False(journal.Sent);
+        Assert.Contains("No Sender Information", journal.Error);
+        Assert.Equal(("anna@example.com", 0), w.Rows<CrmMailjournal>().Select(j => (j.EmailAdresse, j.Erfolgreich)).Single());
         var mail = Assert.Single(w.Received);
-        Assert.Equal(("fehler@example.com", "Fehler beim Versand an a@example.com, b@example.com für Fall 1001 - Drucker defekt"), (mail.To.Mailboxes.Single().Address, mail.Subject));
-        Assert.Contains("SMTP kaputt", mail.HtmlBody);
+        Assert.Equal(("fehler@example.com", "Fehler beim Versand an anna@example.com für Fall 1001 - Drucker defekt"), (mail.To.Mailboxes.Single().Address, mail.Subject));
+        Assert.Contains("No Sender Information", mail.HtmlBody);
     }
 
     [Fact]

@@ -23,9 +23,16 @@ public sealed class WinLineServerFixture : IAsyncLifetime
     public async Task DisposeAsync() => await _app.DisposeAsync();
 }
 
-public class WinLineServerClientTests(WinLineServerFixture server) : IClassFixture<WinLineServerFixture>
+public class WinLineServerClientTests : IClassFixture<WinLineServerFixture>
 {
-    private IWinLineServerClient Client => new WinLineServerClientFactory(server.Url).CreateClient();
+    private readonly WinLineServerFixture _server;
+
+    public WinLineServerClientTests(WinLineServerFixture server)
+    {
+        _server = server;
+    }
+
+    private IWinLineServerClient Client => new WinLineServerClientFactory(_server.Url).CreateClient();
 
     private IWinLineServerSession LoggedIn()
     {
@@ -104,13 +111,15 @@ public class WinLineServerClientTests(WinLineServerFixture server) : IClassFixtu
     [Fact]
     public async Task Error_paths()
     {
-        Assert.Contains("wrong", Assert.ThrowsAny<Exception>(() => Client.CreateSession("user", "bad", "500").Login()).Message);
+        Assert.Contains("wrong", Assert.Throws<WinLineServerLoginException>(() => Client.CreateSession("user", "bad", "500").Login()).Message);
+        Assert.Contains("wrong", (await Assert.ThrowsAsync<WinLineServerLoginException>(() => Client.CreateSession("user", "bad", "500").LoginAsync())).Message);
         var factory = new WinLineServerSessionFactory();
         Assert.Throws<ArgumentNullException>(() => factory.CreateSession(Client, " ", "pw", "500"));
         Assert.Throws<ArgumentNullException>(() => factory.CreateSession(Client, "user", "", "500"));
         Assert.Throws<ArgumentNullException>(() => factory.CreateSession(Client, "user", "pw", ""));
         Assert.True(factory.CreateSession(Client, "user", "pw", "500").Login());
-        await Assert.ThrowsAnyAsync<Exception>(() => Client.GetSession("unknown").LogoutAsync());
-        Assert.ThrowsAny<Exception>(() => Client.GetSession("unknown").Import(CWLTemplateTypeEnumeration.Static, "Artikel", "A1;x"));
+        Assert.Throws<WinLineServerLogoutException>(() => Client.GetSession("unknown").Logout());
+        await Assert.ThrowsAsync<WinLineServerLogoutException>(() => Client.GetSession("unknown").LogoutAsync());
+        Assert.Throws<WinLineServerImportFailedException>(() => Client.GetSession("unknown").Import(CWLTemplateTypeEnumeration.Static, "Artikel", "A1;x"));
     }
 }

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using DevExpress.Persistent.BaseImpl;
 using DevExpress.Xpo;
 using eMail.BusinessObjects;
 using MesoWorker.Module.BusinessObjects;
@@ -43,22 +42,35 @@ public sealed class Worker : IDisposable
         Uow = Host.Services.CreateScope().ServiceProvider.GetRequiredService<UnitOfWork>();
         Account = new SmtpAccount(Uow) { Name = "Standard", DefaultAccount = true, Host = "127.0.0.1", Port = Port, EMailAddress = "worker@example.com" };
         Company = new Company(Uow) { Active = true, CompanyNumber = "500" };
-        Settings = new MailSettings(Uow) { Enabled = true, SendToCustomerContact = true, RecipientsForErrors = "fehler@example.com", StaticSenderAddress = "service@example.com" };
-        Setting = new WorkflowSetting(Uow) { Name = "Service", Priority = 1, Company = Company, MailSettings = Settings };
-        Link = new WorkflowSettingWorkflowLink(Uow) { LinkSettings = Setting, WorkflowNumber = 7, Enabled = true };
-        _ = new CrmWorkflow(Uow) { Mesocomp = "500", Nummer = 7, MailtextbausteinExtern = 1 };
+        Settings = NewMailSettings();
+        Setting = NewSetting(Company, Settings);
+        Link = Workflow(7, Setting);
         _ = new Textbausteine(Uow) { Mesocomp = "500", Textbausteinnummer = 1, Kurzbeschreibung = "Fall {{Id}}", Textbaustein = @"{\rtf1\ansi ##Empfaenger##\par Text zu \{\{Kurzbeschreibung\}\}.\par}" };
         _ = new Benutzer(Uow) { Nummer = 1, Name = "Sachbearbeiter", EMail = "sb@example.com" };
         _ = new Kunde(Uow) { Mesocomp = "500", Mesoprim = "D100-500", Kontonummer = "D100" };
-        Uow.CommitChanges();
     }
 
-    public Ansprechpartner Contact(int key, string email, int geschlecht = 1, string name = "Meier") =>
-        new(Uow) { Mesocomp = "500", Key = key, Kontonummer = "D100", Vorname = "Vorname", Name = name, Geschlecht = geschlecht, Emailadresse = email };
+    /// <summary>Rows are written by the next Run, Create or CommitChanges; a written row is not updated any more.</summary>
+    public MailSettings NewMailSettings() =>
+        new(Uow) { Enabled = true, SendToCustomerContact = true, RecipientsForErrors = "fehler@example.com", StaticSenderAddress = "service@example.com" };
 
-    public CrmIncidencesUndSchritte Incidence(int id, int contact = 0, DateTime? date = null, string text = "Drucker defekt") =>
-        new(Uow) { Mesokey = $"i{id}", Mesocomp = "500", Id = id, Schrittnummer = 1, Status = 1, Datum = date ?? new DateTime(2026, 1, 1), WorkflowNummer = 7,
-                   Kurzbeschreibung = text, Kundenkonto = "D100", AnsprechpartnerKey = contact, Erstellernummer = 1 };
+    public WorkflowSetting NewSetting(Company company, MailSettings settings, int priority = 1) =>
+        new(Uow) { Name = $"Service {priority}", Priority = priority, Company = company, MailSettings = settings };
+
+    /// <summary>WinLine's workflow of that number (its text block is 1) and its link to the setting.</summary>
+    public WorkflowSettingWorkflowLink Workflow(int number, WorkflowSetting setting, string company = "500")
+    {
+        _ = new CrmWorkflow(Uow) { Mesocomp = company, Nummer = number, MailtextbausteinExtern = 1 };
+        return new WorkflowSettingWorkflowLink(Uow) { LinkSettings = setting, WorkflowNumber = number, Enabled = true };
+    }
+
+    public Ansprechpartner Contact(int key, string email, int geschlecht = 1, string name = "Meier", string company = "500") =>
+        new(Uow) { Mesocomp = company, Key = key, Kontonummer = "D100", Vorname = "Vorname", Name = name, Geschlecht = geschlecht, Emailadresse = email };
+
+    /// <summary>An incidence (id &gt; 0) or, with id 0, a step of workflow 7 by default.</summary>
+    public CrmIncidencesUndSchritte Incidence(int id, int contact = 0, DateTime? date = null, string text = "Drucker defekt", int step = 1, int workflow = 7, string company = "500") =>
+        new(Uow) { Mesokey = $"{company}-{id}-{step}-{workflow}", Mesocomp = company, Id = id, Schrittnummer = step, Status = 1, Datum = date ?? new DateTime(2026, 1, 1),
+                   WorkflowNummer = workflow, Kurzbeschreibung = text, Kundenkonto = "D100", AnsprechpartnerKey = contact, Erstellernummer = 1 };
 
     public async Task Run()
     {
@@ -67,14 +79,12 @@ public sealed class Worker : IDisposable
         await ActivatorUtilities.CreateInstance<MailWorkerJob>(scope.ServiceProvider).Execute(JobContext.Create());
     }
 
-    public async Task<(Dictionary<MailData, Exception> MailsWithErrors, bool MissingRecipients)> Create(CrmIncidencesUndSchritte incidence, RichTextMailMergeData? template = null)
+    public async Task<(Dictionary<MailData, Exception> MailsWithErrors, bool MissingRecipients)> Create(CrmIncidencesUndSchritte incidence)
     {
         Uow.CommitChanges();
         using var scope = Host.Services.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<IMailsFromIncidence>().CreateMailsFromIncidence(Account, incidence, Settings, template, Dir);
+        return await scope.ServiceProvider.GetRequiredService<IMailsFromIncidence>().CreateMailsFromIncidence(Account, incidence, Settings, null, Dir);
     }
-
-    public IMailsFromIncidence Service => Host.Services.CreateScope().ServiceProvider.GetRequiredService<IMailsFromIncidence>();
 
     public List<MimeMessage> Received => Smtp.ReceivedEmail.Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m.Data)))).ToList();
 

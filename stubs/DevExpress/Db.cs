@@ -11,14 +11,12 @@ namespace DevExpress.Xpo.DB
 {
     public enum AutoCreateOption
     {
-        DatabaseAndSchema,
-        SchemaAlreadyExists
+        DatabaseAndSchema
     }
 
     public sealed class SqliteStore
     {
         public const string DateFormat = "yyyyMMdd HH:mm:ss.fff";
-        private static readonly string[] DateFormats = [DateFormat, "yyyyMMdd HH:mm:ss", "yyyyMMdd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd"];
         private readonly string _connectionString;
 
         public SqliteStore(string connectionString)
@@ -52,14 +50,13 @@ namespace DevExpress.Xpo.DB
         {
             if (value == null || value is DBNull) return null;
             var t = Nullable.GetUnderlyingType(type) ?? type;
-            if (t == typeof(DateTime)) return DateTime.ParseExact((string)value, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+            if (t == typeof(DateTime)) return DateTime.ParseExact((string)value, DateFormat, CultureInfo.InvariantCulture);
             if (t == typeof(Guid)) return Guid.Parse((string)value);
             if (t == typeof(TimeSpan)) return TimeSpan.Parse((string)value, CultureInfo.InvariantCulture);
-            if (t == typeof(Type)) return Type.GetType((string)value) ?? AppDomain.CurrentDomain.GetAssemblies()
-                .Select(a => a.GetType(((string)value).Split(',')[0].Trim())).FirstOrDefault(x => x != null);
+            if (t == typeof(Type)) return Type.GetType((string)value);
             if (t == typeof(bool)) return Convert.ToInt64(value) != 0;
             if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(value));
-            if (t == typeof(byte[]) || t == typeof(object)) return value;
+            if (t == typeof(byte[])) return value;
             return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
         }
 
@@ -126,25 +123,11 @@ namespace DevExpress.Xpo.DB
         public void Insert(XPClassInfo info, XPBaseObject obj)
         {
             var key = info.KeyProperty;
-            var keyValue = key.Property.GetValue(obj);
-            if (keyValue is null or "") key.Property.SetValue(obj, keyValue = Guid.NewGuid().ToString("N"));
-            var members = info.Members.Where(m => m != key || !Equals(keyValue, 0)).ToList();
+            if (key.Property.GetValue(obj) is null or "") key.Property.SetValue(obj, Guid.NewGuid().ToString("N"));
             using var connection = Open();
-            Execute(connection, $"INSERT INTO \"{info.TableName}\" ({string.Join(",", members.Select(m => $"\"{m.MappingField}\""))}) " +
-                                $"VALUES ({string.Join(",", members.Select((_, i) => "@p" + i))})",
-                members.Select((m, i) => ("@p" + i, ToDb(m.Property.GetValue(obj)))).ToArray());
-            if (Equals(keyValue, 0))
-                key.Property.SetValue(obj, Convert.ToInt32(Select(connection, "SELECT last_insert_rowid() AS id", null)[0]["id"]));
-        }
-
-        public void Update(XPClassInfo info, XPBaseObject obj)
-        {
-            var members = info.Members.Where(m => m != info.KeyProperty).ToList();
-            using var connection = Open();
-            Execute(connection, $"UPDATE \"{info.TableName}\" SET {string.Join(",", members.Select((m, i) => $"\"{m.MappingField}\" = @p{i}"))} " +
-                                $"WHERE \"{info.KeyProperty.MappingField}\" = @key",
-                members.Select((m, i) => ("@p" + i, ToDb(m.Property.GetValue(obj))))
-                    .Append(("@key", ToDb(info.KeyProperty.Property.GetValue(obj)))).ToArray());
+            Execute(connection, $"INSERT INTO \"{info.TableName}\" ({string.Join(",", info.Members.Select(m => $"\"{m.MappingField}\""))}) " +
+                                $"VALUES ({string.Join(",", info.Members.Select((_, i) => "@p" + i))})",
+                info.Members.Select((m, i) => ("@p" + i, ToDb(m.Property.GetValue(obj)))).ToArray());
         }
 
         private SqliteConnection Open()

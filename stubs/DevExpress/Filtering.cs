@@ -20,6 +20,4 @@ public class CriteriaOperator
         m.Groups["member"].Success ? $"\"{classInfo.FindMember(m.Groups["member"].Value)?.MappingField ?? m.Groups["member"].Value}\""
         : m.Groups["date"].Success ? $"'{DateTime.Parse(m.Groups["date"].Value, CultureInfo.InvariantCulture).ToString(SqliteStore.DateFormat, CultureInfo.InvariantCulture)}'"
         : m.Value);
-
-    public override string ToString() => _criteria;
 }

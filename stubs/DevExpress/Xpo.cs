@@ -2,7 +2,6 @@
 // queries and collections over one SQLite file that stands for the SQL Server instance. Only what the project calls.
 using System.Collections;
 using System.Collections.Concurrent;
-using System.Linq.Expressions;
 using System.Reflection;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo.DB;
@@ -19,9 +18,6 @@ public sealed class PersistentAttribute(string mapTo) : Attribute
 /// <summary>Marks the key property (without it the key is "Oid").</summary>
 [AttributeUsage(AttributeTargets.Property)]
 public sealed class KeyAttribute : Attribute;
-
-[AttributeUsage(AttributeTargets.Property)]
-public sealed class NonPersistentAttribute : Attribute;
 
 /// <summary>A persistent object: its public settable properties are the columns of its table.</summary>
 public abstract class XPBaseObject
@@ -53,8 +49,7 @@ public sealed class XPClassInfo
         ClassType = type;
         TableName = type.GetCustomAttribute<PersistentAttribute>(false)?.MapTo ?? type.Name;
         Members = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.CanRead && p.SetMethod?.IsPublic == true && p.GetIndexParameters().Length == 0
-                        && p.GetCustomAttribute<NonPersistentAttribute>() == null && SqliteStore.IsStorable(p.PropertyType))
+            .Where(p => p.CanRead && p.SetMethod?.IsPublic == true && p.GetIndexParameters().Length == 0 && SqliteStore.IsStorable(p.PropertyType))
             .Select(p => new XPMemberInfo(p)).ToList();
         KeyProperty = Members.FirstOrDefault(m => m.Property.IsDefined(typeof(KeyAttribute))) ?? Members.First(m => m.Name == "Oid");
     }
@@ -97,8 +92,7 @@ public static class XpoDefault
         DataLayers.GetOrAdd(connectionString, _ =>
         {
             var layer = new SimpleDataLayer(new SqliteStore(connectionString));
-            if (autoCreateOption != AutoCreateOption.SchemaAlreadyExists)
-                layer.Store.UpdateSchema(layer.Dictionary);
+            layer.Store.UpdateSchema(layer.Dictionary);
             return layer;
         });
 }
@@ -106,7 +100,6 @@ public static class XpoDefault
 public class Session(IDataLayer dataLayer) : IDisposable
 {
     private readonly Dictionary<(Type, object), XPBaseObject> _loaded = new();
-    private readonly Dictionary<XPBaseObject, object?[]> _snapshots = new();
     private readonly List<XPBaseObject> _new = new();
     private bool _materializing;
 
@@ -117,7 +110,7 @@ public class Session(IDataLayer dataLayer) : IDisposable
         if (!_materializing) _new.Add(obj);
     }
 
-    public IQueryable<T> Query<T>() => new XPQuery<T>(this);
+    public IQueryable<T> Query<T>() => new XPQuery<T>(this).AsQueryable();
 
     public object? GetObjectByKey(Type type, object key)
     {
@@ -166,12 +159,8 @@ public class Session(IDataLayer dataLayer) : IDisposable
                 member.Property.SetValue(obj, GetObjectByKey(member.Property.PropertyType, refKey));
             }
         }
-        _snapshots[obj] = Values(info, obj);
         return obj;
     }
-
-    private static object?[] Values(XPClassInfo info, XPBaseObject obj) =>
-        info.Members.Select(m => SqliteStore.ToDb(m.Property.GetValue(obj))).ToArray();
 
     protected void SaveChanges()
     {
@@ -180,21 +169,9 @@ public class Session(IDataLayer dataLayer) : IDisposable
             var info = DataLayer.Dictionary.GetClassInfo(obj.GetType());
             DataLayer.Store.Insert(info, obj);
             _loaded[(info.ClassType, info.KeyProperty.Property.GetValue(obj)!)] = obj;
-            _snapshots[obj] = Values(info, obj);
         }
         _new.Clear();
-        foreach (var (obj, snapshot) in _snapshots)
-        {
-            var info = DataLayer.Dictionary.GetClassInfo(obj.GetType());
-            var values = Values(info, obj);
-            if (values.SequenceEqual(snapshot, StructuralComparer)) continue;
-            DataLayer.Store.Update(info, obj);
-            _snapshots[obj] = values;
-        }
     }
-
-    private static readonly IEqualityComparer<object?> StructuralComparer =
-        EqualityComparer<object?>.Create((a, b) => StructuralComparisons.StructuralEqualityComparer.Equals(a, b));
 
     /// <summary>Nothing to release: a connection is opened for each statement.</summary>
     public void Dispose()
@@ -214,13 +191,9 @@ public class UnitOfWork(IDataLayer dataLayer) : Session(dataLayer)
 }
 
 /// <summary>LINQ over the objects of a table.</summary>
-public class XPQuery<T>(Session session) : IOrderedQueryable<T>
+public class XPQuery<T>(Session session) : IEnumerable<T>
 {
-    private readonly IQueryable<T> _items = session.Load(session.DataLayer.Dictionary.GetClassInfo(typeof(T)), null).Cast<T>().ToList().AsQueryable();
-
-    public Type ElementType => typeof(T);
-    public Expression Expression => _items.Expression;
-    public IQueryProvider Provider => _items.Provider;
+    private readonly List<T> _items = session.Load(session.DataLayer.Dictionary.GetClassInfo(typeof(T)), null).Cast<T>().ToList();
     public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -236,8 +209,6 @@ public class XPCollection<T>(Session session) : IEnumerable<T>
         get => _criteria;
         set { _criteria = value; _items = null; }
     }
-
-    public int Count => Items.Count;
 
     private List<T> Items
     {

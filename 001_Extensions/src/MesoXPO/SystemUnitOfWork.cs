@@ -5,8 +5,10 @@ namespace MesoXPO
     /// <summary>
     /// Die Verbindung zur WinLine-Datenbank; liefert die Datenschicht eines Mandanten.
     /// </summary>
-    public class SystemUnitOfWork(IDataLayer dataLayer) : UnitOfWork(dataLayer)
+    public class SystemUnitOfWork : UnitOfWork
     {
+        public SystemUnitOfWork(IDataLayer dataLayer) : base(dataLayer) { }
+
         public static SystemUnitOfWork? SessionSystem { get; set; }
 
         /// <param name="optionen">weitere Optionen der WinLine-Datenschicht; Mandant und Jahr teilen sich hier eine Datenbank</param>
@@ -17,11 +19,20 @@ namespace MesoXPO
     /// <summary>
     /// Die Datenschicht eines Mandanten und Jahres.
     /// </summary>
-    public class MesoObjectLayer(IDataLayer dataLayer, string companyNr, int mesoYear)
+    public class MesoObjectLayer
     {
-        public string CompanyNr { get; } = companyNr;
-        public int MesoYear { get; } = mesoYear;
+        private readonly IDataLayer _dataLayer;
 
-        public UnitOfWork GetDataUnitOfWork() => new(dataLayer);
+        public MesoObjectLayer(IDataLayer dataLayer, string companyNr, int mesoYear)
+        {
+            _dataLayer = dataLayer;
+            CompanyNr = companyNr;
+            MesoYear = mesoYear;
+        }
+
+        public string CompanyNr { get; }
+        public int MesoYear { get; }
+
+        public UnitOfWork GetDataUnitOfWork() => new(_dataLayer);
     }
 }

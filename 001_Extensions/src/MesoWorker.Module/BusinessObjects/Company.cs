@@ -7,8 +7,10 @@ namespace MesoWorker.Module.BusinessObjects
     /// <summary>
     /// Ein WinLine-Mandant, für den der Worker Mails versendet.
     /// </summary>
-    public class Company(Session session) : BaseObject(session)
+    public class Company : BaseObject
     {
+        public Company(Session session) : base(session) { }
+
         public bool Active { get; set; }
         /// <summary>Die WinLine-Mandantennummer (mesocomp).</summary>
         public string CompanyNumber { get; set; } = "";

@@ -7,8 +7,10 @@ namespace MesoWorker.Module.BusinessObjects
     /// <summary>
     /// Eine erstellte Mail zu einem Fall oder Schritt (Tabelle MailJournal, die der MailWorkerJob per SQL liest).
     /// </summary>
-    public class MailJournal(Session session) : BaseObject(session)
+    public class MailJournal : BaseObject
     {
+        public MailJournal(Session session) : base(session) { }
+
         public int IncidenceId { get; set; }
         public int StepNumber { get; set; }
         public int WorkflowNumber { get; set; }

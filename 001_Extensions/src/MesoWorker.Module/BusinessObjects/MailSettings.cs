@@ -14,8 +14,10 @@ namespace MesoWorker.Module.BusinessObjects
     /// <summary>
     /// Wie, an wen und mit welchen Anlagen Mails zu den Fällen einer Workflow-Einstellung erstellt werden.
     /// </summary>
-    public class MailSettings(Session session) : BaseObject(session)
+    public class MailSettings : BaseObject
     {
+        public MailSettings(Session session) : base(session) { }
+
         public bool Enabled { get; set; }
         public bool FetchWorkflowsSinceActive { get; set; }
         public TimeSpan? FetchWorkflowsSince { get; set; }

@@ -8,8 +8,10 @@ namespace MesoWorker.Module.BusinessObjects
     /// <summary>
     /// Mail-Einstellungen für eine Gruppe von WinLine-Workflows eines Mandanten.
     /// </summary>
-    public class WorkflowSetting(Session session) : BaseObject(session)
+    public class WorkflowSetting : BaseObject
     {
+        public WorkflowSetting(Session session) : base(session) { }
+
         public string? Name { get; set; }
         public int Priority { get; set; }
         public Company? Company { get; set; }
@@ -25,8 +27,10 @@ namespace MesoWorker.Module.BusinessObjects
     /// <summary>
     /// Ein WinLine-Workflow (per Nummer) einer Workflow-Einstellung.
     /// </summary>
-    public class WorkflowSettingWorkflowLink(Session session) : BaseObject(session)
+    public class WorkflowSettingWorkflowLink : BaseObject
     {
+        public WorkflowSettingWorkflowLink(Session session) : base(session) { }
+
         public WorkflowSetting LinkSettings { get; set; } = null!;
         public int WorkflowNumber { get; set; }
         public bool Enabled { get; set; }
@@ -37,8 +41,10 @@ namespace MesoWorker.Module.BusinessObjects
     /// <summary>
     /// Eine Eigenschaft, die ein Fall haben muss (Checkbox: gesetzt oder nicht gesetzt).
     /// </summary>
-    public class WorkflowProperty(Session session) : BaseObject(session)
+    public class WorkflowProperty : BaseObject
     {
+        public WorkflowProperty(Session session) : base(session) { }
+
         public WorkflowSetting WorkflowSetting { get; set; } = null!;
         public MesoPropertyTypeEnum PropertyType { get; set; }
         public int PropertyNumber { get; set; }
@@ -48,8 +54,10 @@ namespace MesoWorker.Module.BusinessObjects
     /// <summary>
     /// Ein Kriterium (XPO-Criteria) auf Objekte eines Typs, z. B. CrmIncidencesUndSchritte.
     /// </summary>
-    public class WorkflowFilter(Session session) : BaseObject(session)
+    public class WorkflowFilter : BaseObject
     {
+        public WorkflowFilter(Session session) : base(session) { }
+
         public Type? ObjectType { get; set; }
         public string? Criterion { get; set; }
     }

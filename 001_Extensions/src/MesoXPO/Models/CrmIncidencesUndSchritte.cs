@@ -8,8 +8,10 @@ namespace MesoXPO.Models
     /// Ein CRM-Fall (c001 &gt; 0) oder eine Aktion (c001 = 0) mit Schritt – WinLine-Tabelle t170.
     /// </summary>
     [Persistent("t170")]
-    public class CrmIncidencesUndSchritte(Session session) : CompanyBaseMesoyear(session)
+    public class CrmIncidencesUndSchritte : CompanyBaseMesoyear
     {
+        public CrmIncidencesUndSchritte(Session session) : base(session) { }
+
         [Persistent("c001")]
         public int Id { get; set; }
         [Persistent("c003")]
@@ -38,8 +40,10 @@ namespace MesoXPO.Models
     }
 
     /// <summary>Der Wert einer WinLine-Eigenschaft (Nummer) eines Objekts; bei Checkboxen ist Key = 1 gesetzt.</summary>
-    public class Eigenschaftswert(Session session) : CompanyBaseMesoyear(session)
+    public class Eigenschaftswert : CompanyBaseMesoyear
     {
+        public Eigenschaftswert(Session session) : base(session) { }
+
         public string Objektkey { get; set; } = "";
         public int Eigenschaft { get; set; }
         public int Key { get; set; }
@@ -47,8 +51,10 @@ namespace MesoXPO.Models
     }
 
     /// <summary>Der Wert einer benutzerdefinierten Spalte eines Objekts.</summary>
-    public class BenutzerdefinierteSpalte(Session session) : CompanyBaseMesoyear(session)
+    public class BenutzerdefinierteSpalte : CompanyBaseMesoyear
     {
+        public BenutzerdefinierteSpalte(Session session) : base(session) { }
+
         public string Objektkey { get; set; } = "";
         public int Spalte { get; set; }
         public string? Text { get; set; }
@@ -57,23 +63,29 @@ namespace MesoXPO.Models
     }
 
     /// <summary>Ein CRM-Workflow mit seinem Textbaustein für externe Mails.</summary>
-    public class CrmWorkflow(Session session) : CompanyBaseMesoyear(session)
+    public class CrmWorkflow : CompanyBaseMesoyear
     {
+        public CrmWorkflow(Session session) : base(session) { }
+
         public int Nummer { get; set; }
         public int MailtextbausteinExtern { get; set; }
     }
 
     /// <summary>Ein Beleg zu einem Fall; seine Dokumente liegen im Archiv unter der Dokumentenid.</summary>
-    public class Beleg(Session session) : CompanyBaseMesoyear(session)
+    public class Beleg : CompanyBaseMesoyear
     {
+        public Beleg(Session session) : base(session) { }
+
         public int IncidenceId { get; set; }
         public DateTime Datum { get; set; }
         public int Dokumentenid { get; set; }
     }
 
     /// <summary>Eine Datei, die zu einem Fall in einem Schritt hochgeladen und im Archiv (SpeicherortInfo = Archiv-Id) abgelegt wurde.</summary>
-    public class CrmUpload(Session session) : CompanyBaseMesoyear(session)
+    public class CrmUpload : CompanyBaseMesoyear
     {
+        public CrmUpload(Session session) : base(session) { }
+
         public int IncidenceId { get; set; }
         public int Stepnummer { get; set; }
         public string? SpeicherortInfo { get; set; }
@@ -83,8 +95,10 @@ namespace MesoXPO.Models
     }
 
     /// <summary>Ein Dokument im WinLine-Archiv; die Datei liegt unter Dateipfad im WinLine-Verzeichnis.</summary>
-    public class Archivdokument(Session session) : XPBaseObject(session)
+    public class Archivdokument : XPBaseObject
     {
+        public Archivdokument(Session session) : base(session) { }
+
         [Key]
         public int Id { get; set; }
         public string Mesocomp { get; set; } = "";
@@ -97,8 +111,10 @@ namespace MesoXPO.Models
     }
 
     /// <summary>Die Beschlagwortung eines Archivdokuments mit seinem Formulartyp.</summary>
-    public class ArchivBeschlagwortung(Session session) : XPBaseObject(session)
+    public class ArchivBeschlagwortung : XPBaseObject
     {
+        public ArchivBeschlagwortung(Session session) : base(session) { }
+
         [Key]
         public int Id { get; set; }
         public int DokumentId { get; set; }

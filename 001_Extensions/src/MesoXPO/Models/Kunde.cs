@@ -6,8 +6,10 @@ namespace MesoXPO.Models
     /// <summary>
     /// Ein Kundenkonto; Adresse, Fakturastamm und Ansprechpartner hängen über die Kontonummer daran.
     /// </summary>
-    public class Kunde(Session session) : CompanyBaseMesoyear(session)
+    public class Kunde : CompanyBaseMesoyear
     {
+        public Kunde(Session session) : base(session) { }
+
         public string Mesoprim { get; set; } = "";
         public string Kontonummer { get; set; } = "";
 
@@ -16,8 +18,10 @@ namespace MesoXPO.Models
         public List<Ansprechpartner> Ansprechpartner => Session.Query<Ansprechpartner>().Where(a => a.Mesocomp == Mesocomp && a.Kontonummer == Kontonummer).ToList();
     }
 
-    public class Adresse(Session session) : CompanyBaseMesoyear(session)
+    public class Adresse : CompanyBaseMesoyear
     {
+        public Adresse(Session session) : base(session) { }
+
         public string Kontonummer { get; set; } = "";
         /// <summary>1 = natürliche Person</summary>
         public int NatPerson { get; set; }
@@ -27,14 +31,18 @@ namespace MesoXPO.Models
         public string? EMailAdresse { get; set; }
     }
 
-    public class FaktStamm(Session session) : CompanyBaseMesoyear(session)
+    public class FaktStamm : CompanyBaseMesoyear
     {
+        public FaktStamm(Session session) : base(session) { }
+
         public string Kontonummer { get; set; } = "";
         public string? RechnungsversandEMailAdresse { get; set; }
     }
 
-    public class Ansprechpartner(Session session) : CompanyBaseMesoyear(session)
+    public class Ansprechpartner : CompanyBaseMesoyear
     {
+        public Ansprechpartner(Session session) : base(session) { }
+
         /// <summary>Der Schlüssel des Ansprechpartners.</summary>
         public int Key { get; set; }
         public string Kontonummer { get; set; } = "";
@@ -54,8 +62,10 @@ namespace MesoXPO.Models
     /// Sicht auf den Kontenstamm (Tabelle Kunde) mit direktem Zugriff auf beliebige Spalten.
     /// </summary>
     [Persistent("Kunde")]
-    public class ViewKontenstamm(Session session) : XPBaseObject(session)
+    public class ViewKontenstamm : XPBaseObject
     {
+        public ViewKontenstamm(Session session) : base(session) { }
+
         [Key]
         public string Mesoprim { get; set; } = "";
 
@@ -73,8 +83,10 @@ namespace MesoXPO.Models
         }
     }
 
-    public class Vertreterstamm(Session session) : CompanyBaseMesoyear(session)
+    public class Vertreterstamm : CompanyBaseMesoyear
     {
+        public Vertreterstamm(Session session) : base(session) { }
+
         public int Nummer { get; set; }
         public string? Vertretername { get; set; }
         public string? EMail { get; set; }

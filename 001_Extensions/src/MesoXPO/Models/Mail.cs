@@ -4,24 +4,30 @@ using MesoXPO.Models.Base;
 namespace MesoXPO.Models
 {
     /// <summary>Ein Textbaustein (RTF) mit seinem Betreff.</summary>
-    public class Textbausteine(Session session) : CompanyBaseMesoyear(session)
+    public class Textbausteine : CompanyBaseMesoyear
     {
+        public Textbausteine(Session session) : base(session) { }
+
         public int Textbausteinnummer { get; set; }
         public string? Kurzbeschreibung { get; set; }
         public string? Textbaustein { get; set; }
     }
 
     /// <summary>Eine Grafik, auf die Mail-Texte mit &lt;img src="Dateiname"&gt; verweisen.</summary>
-    public class Grafiken(Session session) : XPBaseObject(session)
+    public class Grafiken : XPBaseObject
     {
+        public Grafiken(Session session) : base(session) { }
+
         [Key]
         public string Dateiname { get; set; } = "";
         public byte[]? Mesobin { get; set; }
     }
 
     /// <summary>Ein Eintrag im WinLine-Postausgangsbuch.</summary>
-    public class Postausgangsbuch(Session session) : CompanyBaseMesoyear(session)
+    public class Postausgangsbuch : CompanyBaseMesoyear
     {
+        public Postausgangsbuch(Session session) : base(session) { }
+
         public int Key { get; set; }
         public string? KeyKonto { get; set; }
         public string? Body { get; set; }
@@ -46,8 +52,10 @@ namespace MesoXPO.Models
     }
 
     /// <summary>Das CRM-Mailjournal: ein Eintrag je Empfänger einer Mail zu einem Fall.</summary>
-    public class CrmMailjournal(Session session) : CompanyBaseMesoyear(session)
+    public class CrmMailjournal : CompanyBaseMesoyear
     {
+        public CrmMailjournal(Session session) : base(session) { }
+
         public int IncidenceId { get; set; }
         public int SchrittNummer { get; set; }
         public string? EmailAdresse { get; set; }

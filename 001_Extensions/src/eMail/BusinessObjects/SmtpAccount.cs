@@ -18,8 +18,10 @@ namespace eMail.BusinessObjects
         string? EMailAddress { get; }
     }
 
-    public class SmtpAccount(Session session) : BaseObject(session), ISmtpAccount
+    public class SmtpAccount : BaseObject, ISmtpAccount
     {
+        public SmtpAccount(Session session) : base(session) { }
+
         public string? Name { get; set; }
         public bool DefaultAccount { get; set; }
         public string? Host { get; set; }

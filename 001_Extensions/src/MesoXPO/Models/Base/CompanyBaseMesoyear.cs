@@ -6,8 +6,10 @@ namespace MesoXPO.Models.Base
     /// <summary>
     /// Basis der WinLine-Tabellen eines Mandanten und Jahres (mesokey, mesocomp, mesoyear).
     /// </summary>
-    public abstract class CompanyBaseMesoyear(Session session) : XPBaseObject(session)
+    public abstract class CompanyBaseMesoyear : XPBaseObject
     {
+        protected CompanyBaseMesoyear(Session session) : base(session) { }
+
         [Key, Persistent("mesokey")]
         public string Mesokey { get; set; } = "";
         [Persistent("mesocomp")]

@@ -5,8 +5,10 @@ namespace MesoXPO.Models.SystemData
     /// <summary>
     /// Ein WinLine-Benutzer, z. B. der Ersteller eines Falls.
     /// </summary>
-    public class Benutzer(Session session) : XPBaseObject(session)
+    public class Benutzer : XPBaseObject
     {
+        public Benutzer(Session session) : base(session) { }
+
         [Key]
         public int Nummer { get; set; }
         public string? Name { get; set; }
