@@ -102,11 +102,11 @@ public class MailWorkerRuleTests
     public async Task Criteria_filters_narrow_incidences_and_steps()
     {
         using var w = new Worker();
-        w.Setting.Filter = new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] Like '%wichtig%' And [Datum] > #2020-01-01#" };
+        w.Setting.Filter = new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] Like '%wichtig%' && [Datum] > #2020-01-01#" };
         w.Workflow(8, w.NewSetting(w.Company, w.Settings, 2)).LinkSettings.Filter =
-            new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] Like 'Drucker%'" };
+            new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "Contains([Kurzbeschreibung], 'defekt')" };
         w.Workflow(9, w.NewSetting(w.Company, w.Settings, 3)).LinkSettings.Filter =
-            new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] = 'A' Or [Kurzbeschreibung] = 'B'" };
+            new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] = 'A' || [Kurzbeschreibung] = 'B'" };
         w.Contact(1, "anna@example.com");
         w.Incidence(1001, 1, text: "wichtig");
         w.Incidence(1002, 1, new DateTime(2019, 1, 1), "wichtig");

@@ -65,6 +65,27 @@ public class MailWorkerTests
     }
 
     [Fact]
+    public async Task Each_company_gets_its_own_text_and_recipient()
+    {
+        using var w = new Worker();
+        var company = new Company(w.Uow) { Active = true, CompanyNumber = "600" };
+        w.Workflow(7, w.NewSetting(company, w.Settings), "600");
+        _ = new Textbausteine(w.Uow) { Mesocomp = "600", Textbausteinnummer = 1, Kurzbeschreibung = "Vorgang {{Id}}", Textbaustein = @"{\rtf1\ansi Mandant 600\par}" };
+        _ = new Kunde(w.Uow) { Mesocomp = "600", Mesoprim = "D100-600", Kontonummer = "D100" };
+        w.Contact(1, "anna@example.com");
+        w.Contact(1, "anna@600.example.com", company: "600");
+        w.Incidence(1001, 1);
+        w.Incidence(1001, 1, company: "600");
+        await w.Run();
+
+        var mails = w.Received.ToDictionary(m => m.To.Mailboxes.Single().Address);
+        Assert.Equal(["anna@600.example.com", "anna@example.com"], mails.Keys.Order());
+        Assert.Equal(("Fall 1001", "Vorgang 1001"), (mails["anna@example.com"].Subject, mails["anna@600.example.com"].Subject));
+        Assert.Contains("Text zu Drucker defekt.", mails["anna@example.com"].HtmlBody);
+        Assert.Contains("Mandant 600", mails["anna@600.example.com"].HtmlBody);
+    }
+
+    [Fact]
     public async Task Template_and_smtp_account_from_workflow_setting_company_or_default()
     {
         string[] accounts = ["Workflow", "Setting", "Company", "Standard"];

@@ -74,12 +74,15 @@ public interface IDataLayer
 {
     XPDictionary Dictionary { get; }
     SqliteStore Store { get; }
+    /// <summary>The company (mesocomp) whose rows the sessions of this data layer load; null: all rows.</summary>
+    string? Company { get; }
 }
 
-public sealed class SimpleDataLayer(SqliteStore store) : IDataLayer
+public sealed class SimpleDataLayer(SqliteStore store, string? company = null) : IDataLayer
 {
     public XPDictionary Dictionary { get; } = new();
     public SqliteStore Store { get; } = store;
+    public string? Company { get; } = company;
 }
 
 public static class XpoDefault
@@ -133,8 +136,11 @@ public class Session(IDataLayer dataLayer) : IDisposable
 
     public object? ExecuteScalar(string sql) => DataLayer.Store.Select(sql, null).FirstOrDefault()?.Values.FirstOrDefault();
 
+    /// <summary>Loads the rows that match <paramref name="where"/>; with a company data layer only those of its company.</summary>
     internal List<XPBaseObject> Load(XPClassInfo info, string? where, object? parameter = null)
     {
+        if (DataLayer.Company != null && info.FindMember("Mesocomp") is { } company)
+            where = $"\"{company.MappingField}\" = '{DataLayer.Company.Replace("'", "''")}'" + (where == null ? "" : $" AND ({where})");
         var rows = DataLayer.Store.Select($"SELECT * FROM \"{info.TableName}\"" + (where == null ? "" : " WHERE " + where), parameter);
         return rows.Select(row => Materialize(info, row)).ToList();
     }

@@ -33,6 +33,7 @@ namespace MesoXPO
         public string CompanyNr { get; }
         public int MesoYear { get; }
 
-        public UnitOfWork GetDataUnitOfWork() => new(_dataLayer);
+        /// <summary>Eine Unit of Work, die nur die Zeilen dieses Mandanten (mesocomp) lädt.</summary>
+        public UnitOfWork GetDataUnitOfWork() => new(new SimpleDataLayer(_dataLayer.Store, CompanyNr));
     }
 }
