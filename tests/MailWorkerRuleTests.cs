@@ -175,12 +175,13 @@ public class MailWorkerRuleTests
             Mesocomp = "500", Textbausteinnummer = 2, Kurzbeschreibung = "Fall {{Id:00000}} vom {UserColumn:33:dd.MM.yy}",
             Textbaustein = @"{\rtf1\ansi \{UserColumn:33:yyyy-MM-dd\} \{UserColumn:34:0.00\} \{Property:10\} \{\{Datum:dd.MM.yyyy\}\} \{\{Kunde.Kontonummer\}\} \{Image:logo.png|alt=Logo|width=120\}\par}"
         };
-        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = "500-1001-1-7", Spalte = 33, Datum = new DateTime(2026, 3, 4) };
-        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = "500-1001-1-7", Spalte = 34, Zahl = 12.5m };
-        _ = new Eigenschaftswert(w.Uow) { Mesocomp = "500", Objektkey = "500-1001-1-7", Eigenschaft = 10, Wert = "Premium" };
+        var incidence = w.Incidence(1001, 1);
+        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = incidence.Mesokey, Spalte = 33, Datum = new DateTime(2026, 3, 4) };
+        _ = new BenutzerdefinierteSpalte(w.Uow) { Mesocomp = "500", Objektkey = incidence.Mesokey, Spalte = 34, Zahl = 12.5m };
+        _ = new Eigenschaftswert(w.Uow) { Mesocomp = "500", Objektkey = incidence.Mesokey, Eigenschaft = 10, Wert = "Premium" };
         _ = new Grafiken(w.Uow) { Dateiname = "logo.png", Mesobin = [1, 2, 3] };
 
-        var (mail, _) = Assert.Single((await w.Create(w.Incidence(1001, 1))).MailsWithErrors);
+        var (mail, _) = Assert.Single((await w.Create(incidence)).MailsWithErrors);
         Assert.Equal("Fall 01001 vom 04.03.26", mail.Subject);
         Assert.Contains("2026-03-04 12,50 Premium 01.01.2026 D100 <img src=\"logo.png\" alt=\"Logo\" width=\"120\" />", mail.Body);
         var received = Assert.Single(w.Received);

@@ -88,7 +88,7 @@ public class MailWorkerTests
     [Fact]
     public async Task Template_and_smtp_account_from_workflow_setting_company_or_default()
     {
-        string[] accounts = ["Workflow", "Setting", "Company", "Standard"];
+        string[] accounts = ["Workflow", "Setting", "Company", "Standard"], templates = ["Workflow", "Setting", "Einstellungen"];
         for (int level = 0; level <= accounts.Length; level++)
         {
             using var w = new Worker();
@@ -98,9 +98,9 @@ public class MailWorkerTests
                 Name = name,
                 Template = Encoding.Latin1.GetBytes($@"{{\rtf1\ansi ##Empfaenger##\par Vorlage {name}: {{\field{{\*\fldinst MERGEFIELD Kurzbeschreibung}}{{\fldrslt \'abKurzbeschreibung\'bb}}}}\par}}")
             };
-            if (level <= 0) (w.Link.UseSmtpAcount, w.Link.MailTemplate) = (Account("Workflow"), Template("Workflow"));
-            if (level <= 1) (w.Setting.UseSmtpAcount, w.Setting.MailTemplate) = (Account("Setting"), Template("Setting"));
-            if (level <= 2) (w.Company.UseSmtpAcount, w.Settings.MailTemplate) = (Account("Company"), Template("Einstellungen"));
+            if (level <= 0) (w.Link.UseSmtpAcount, w.Link.MailTemplate) = (Account(accounts[0]), Template(templates[0]));
+            if (level <= 1) (w.Setting.UseSmtpAcount, w.Setting.MailTemplate) = (Account(accounts[1]), Template(templates[1]));
+            if (level <= 2) (w.Company.UseSmtpAcount, w.Settings.MailTemplate) = (Account(accounts[2]), Template(templates[2]));
             w.Account.DefaultAccount = level <= 3;
             w.Contact(1, "anna@example.com");
             w.Incidence(1001, 1);
@@ -121,7 +121,7 @@ public class MailWorkerTests
                 continue;
             }
             Assert.Equal("Drucker defekt", journal.Subject);
-            Assert.Contains($"Vorlage {new[] { "Workflow", "Setting", "Einstellungen" }[level]}: Drucker defekt", journal.Body);
+            Assert.Contains($"Vorlage {templates[level]}: Drucker defekt", journal.Body);
             Assert.DoesNotContain("«", journal.Body);
         }
     }

@@ -29,7 +29,7 @@ public sealed class Worker : IDisposable
     public WorkflowSetting Setting { get; }
     public WorkflowSettingWorkflowLink Link { get; }
 
-    public Worker(params string[] args)
+    public Worker()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -38,7 +38,7 @@ public sealed class Worker : IDisposable
         Smtp = SimpleSmtpServer.Start(Port);
         var db = $"Data Source={Path.Combine(Dir, "test.db")};Initial Catalog=";
         Host = MesoWorker.WorkerService.Program.CreateHostBuilder([$"--ConnectionStrings:ConnectionString={db}MesoWorker", $"--ConnectionStrings:WinLine={db}CWLDATEN",
-            $"--WinLineSettings:WinlinePath={Dir}", "--Quartz:MailWorkerJob:scheduler=0 0 3 * * ?", .. args]).Build();
+            $"--WinLineSettings:WinlinePath={Dir}"]).Build();
         Uow = Host.Services.CreateScope().ServiceProvider.GetRequiredService<UnitOfWork>();
         Account = new SmtpAccount(Uow) { Name = "Standard", DefaultAccount = true, Host = "127.0.0.1", Port = Port, EMailAddress = "worker@example.com" };
         Company = new Company(Uow) { Active = true, CompanyNumber = "500" };
