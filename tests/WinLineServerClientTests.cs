@@ -1,9 +1,11 @@
+using System.Xml.Serialization;
 using MesoXPO.Models.Enums;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using WinLineServerClient;
+using WinLineServerClient.Classes.Results;
 using WinLineServerClient.Enums;
 using WinLineServerClient.Interfaces;
 using Xunit;
@@ -61,6 +63,7 @@ public class WinLineServerClientTests : IClassFixture<WinLineServerFixture>
         Assert.True(session.IsValid());
         var reopened = Client.GetSession(session.SessionId, "500");
         Assert.True(await reopened.IsValidAsync());
+        Assert.Contains(reopened, new HashSet<IWinLineServerSession> { session });
         session.Logout();
         Assert.Equal("", session.SessionId);
         Assert.False(reopened.IsValid());
@@ -92,9 +95,17 @@ public class WinLineServerClientTests : IClassFixture<WinLineServerFixture>
         Assert.Equal((false, 2), (result.MultipleResultDetails[2].Success, result.MultipleResultDetails[2].ErrorCode));
         Assert.Contains("ErrorText=Key is missing", result.ResultDetailsAsString());
 
-        var validated = session.Import(CWLTemplateTypeEnumeration.Static, "Kunden", "K9;Nur geprueft");
+        var validated = session.Import(CWLTemplateTypeEnumeration.Static, "Kunden", "K9;Nur geprueft", actionCode: (int)ActionCodeEnum.Validation);
         Assert.True(validated.OverallSuccess);
         Assert.Equal("WebServiceErgebnis", session.Export(CWLTemplateTypeEnumeration.Static, "Kunden", false, "", "K9").DocumentElement!.Name);
+        // without an action code the records are imported
+        session.Import(CWLTemplateTypeEnumeration.Static, "Kunden", "K8;Importiert");
+        Assert.Equal("K8;Importiert", session.Export(CWLTemplateTypeEnumeration.Static, "Kunden", false, "", "K8").SelectSingleNode("/Export/Data")!.InnerText);
+        Assert.Equal("", session.Import(CWLTemplateTypeEnumeration.Static, "Kunden", "").ResultDetailsAsString());
+
+        var single = (MESOWebServiceResult)new XmlSerializer(typeof(MESOWebServiceResult)).Deserialize(new StringReader(
+            "<MESOWebServiceResult><OverallSuccess>false</OverallSuccess><ResultDetails><KeyValue>K7</KeyValue><ErrorText>Fehler</ErrorText></ResultDetails></MESOWebServiceResult>"))!;
+        Assert.Contains("KeyValue=K7", single.ResultDetailsAsString());
     }
 
     [Fact]

@@ -389,7 +389,7 @@ public partial class WinLineServerSession : IWinLineServerSession
             }
             XmlNodeList? resultDetailsNodes = xmlDoc.SelectNodes("//ResultDetails");
             XmlSerializer serializer = new(typeof(MESOWebServiceResultResultDetails));
-            if (resultDetailsNodes != null && resultDetailsNodes.Count == 0)
+            if (resultDetailsNodes != null && resultDetailsNodes.Count == 0 && deserialized?.ResultDetails != null)
             {
                 deserialized?.MultipleResultDetails.Add(deserialized.ResultDetails!);
 
@@ -403,7 +403,7 @@ public partial class WinLineServerSession : IWinLineServerSession
         }
         catch (Exception ex)
         {
-            Console.WriteLine(ex);
+            throw new WinLineServerImportFailedException($"Import result could not be read. {result.Content}", ex);
         }
 
 
@@ -468,6 +468,7 @@ public partial class WinLineServerSession : IWinLineServerSession
     /// again.</remarks>
     public void Dispose()
     {
+        using var restClient = this.RestClient; // released when the method ends, after the logout
         if (string.IsNullOrWhiteSpace(this.SessionId))
         {
             return; // no session to be logged out
@@ -516,12 +517,11 @@ public partial class WinLineServerSession : IWinLineServerSession
     /// <summary>
     /// Returns the hash code for the current WinLineServerSession instance.
     /// </summary>
-    /// <remarks>The hash code is based on the unique identifier assigned when the instance was
-    /// created.</remarks>
+    /// <remarks>The hash code is based on the SessionId property, like <see cref="Equals(object?)"/>.</remarks>
     /// <returns>An integer hash code for the current WinLineServerSession instance.</returns>
     public override int GetHashCode()
     {
-        return this._guid.GetHashCode();
+        return this.SessionId.GetHashCode();
     }
 
     [GeneratedRegex("(Session=)(.*)")]

@@ -54,7 +54,7 @@ public interface IWinLineServerSession: IDisposable
     /// <param name="byref">If true, then the data parameter is treated as a file path. </param>
     /// <param name="actionCode">The action the webservice should do, for example Import</param>
     /// <param name="importId">Optional id for a BAF file</param>
-    MESOWebServiceResult Import(MesoXPO.Models.Enums.CWLTemplateTypeEnumeration webServiceType, string templateName, string data, bool byref = false, int actionCode = (int)ActionCodeEnum.Validation, string importId = null, RemoveStackOptionEnum removeStackOption = RemoveStackOptionEnum.DeleteStackAfterBoooking);
+    MESOWebServiceResult Import(MesoXPO.Models.Enums.CWLTemplateTypeEnumeration webServiceType, string templateName, string data, bool byref = false, int actionCode = (int)ActionCodeEnum.Import, string importId = null, RemoveStackOptionEnum removeStackOption = RemoveStackOptionEnum.DeleteStackAfterBoooking);
     XmlDocument Export(MesoXPO.Models.Enums.CWLTemplateTypeEnumeration webServiceType, string templateName, bool byref, string data, string key);
 
 }

@@ -20,7 +20,7 @@ namespace WinLineServerClient.Classes.Results
 
         public string ResultDetailsAsString()
         {
-            if (this.MultipleResultDetails is null || this.MultipleResultDetails.Count == 0) return "";
+            if (this.MultipleResultDetails is null || this.MultipleResultDetails.Count == 0) return this.ResultDetails?.ToString() ?? "";
             return string.Join("|", this.MultipleResultDetails.Select(d => d.ToString()));
         }
 
