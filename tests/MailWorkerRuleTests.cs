@@ -103,6 +103,8 @@ public class MailWorkerRuleTests
     {
         using var w = new Worker();
         w.Setting.Filter = new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] Like '%wichtig%' && [Datum] > #2020-01-01#" };
+        w.Workflow(10, w.NewSetting(w.Company, w.Settings, 4)).LinkSettings.Filter =
+            new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "[Kurzbeschreibung] = 'Z'" };
         w.Workflow(8, w.NewSetting(w.Company, w.Settings, 2)).LinkSettings.Filter =
             new WorkflowFilter(w.Uow) { ObjectType = typeof(CrmIncidencesUndSchritte), Criterion = "Contains([Kurzbeschreibung], 'defekt')" };
         w.Workflow(9, w.NewSetting(w.Company, w.Settings, 3)).LinkSettings.Filter =
@@ -118,6 +120,7 @@ public class MailWorkerRuleTests
         w.Incidence(3001, 1, text: "A", workflow: 9);
         w.Incidence(3002, 1, text: "B", workflow: 9);
         w.Incidence(3003, 1, text: "C", workflow: 9);
+        w.Incidence(4001, 1, workflow: 10);
         await w.Run();
         await w.Run();
 
@@ -137,7 +140,7 @@ public class MailWorkerRuleTests
             _ = new ArchivBeschlagwortung(w.Uow) { Id = id, DokumentId = id, Formulartyp = form };
             if (id != 4) File.WriteAllBytes(Path.Combine(w.Dir, file), [(byte)id]);
         }
-        foreach (var (step, archiveId, name) in new[] { (0, "1", "Foto"), (1, "2", "Lieferschein.pdf"), (0, "4", "Fehlt.pdf"), (2, "5", "Bericht") })
+        foreach (var (step, archiveId, name) in new[] { (0, "1", "Foto"), (1, "2", "Lieferschein.pdf"), (0, "4", "Fehlt.pdf"), (2, "5", "Bericht"), (3, "2", "Lieferschein.pdf") })
             _ = new CrmUpload(w.Uow) { Mesocomp = "500", IncidenceId = 1001, Stepnummer = step, SpeicherortInfo = archiveId, Dateiname = name };
         _ = new Beleg(w.Uow) { Mesocomp = "500", IncidenceId = 1001, Datum = DateTime.Now, Dokumentenid = 77 };
         var incidence = w.Incidence(1001, 1, step: 2);

@@ -4,8 +4,10 @@ using eMail.BusinessObjects;
 using MesoWorker.Module.BusinessObjects;
 using MesoXPO.Models;
 using MesoXPO.Models.SystemData;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Quartz;
+using TalleLix.Extensions;
 using TalleLix.Jobs;
 using Xunit;
 
@@ -31,6 +33,8 @@ public class MailWorkerTests
         Assert.Empty(await Triggers("--Quartz:MailWorkerJob:enabled=false"));
         var error = Assert.Throws<Exception>(() => MesoWorker.WorkerService.Program.CreateHostBuilder(["--Quartz:MailWorkerJob:scheduler="]));
         Assert.Contains("No Quartz.NET Cron schedule", error.Message);
+        // a job without a section of its own is skipped
+        new ServiceCollection().AddQuartz(quartz => quartz.AddJobAndTrigger<MailWorkerJob>(new ConfigurationBuilder().Build()));
     }
 
     [Fact]
@@ -89,18 +93,18 @@ public class MailWorkerTests
     public async Task Template_and_smtp_account_from_workflow_setting_company_or_default()
     {
         string[] accounts = ["Workflow", "Setting", "Company", "Standard"], templates = ["Workflow", "Setting", "Einstellungen"];
+        SmtpAccount Account(Worker w, string name) => new(w.Uow) { Name = name, Host = "127.0.0.1", Port = w.Port };
+        RichTextMailMergeData Template(Worker w, string name) => new(w.Uow)
+        {
+            Name = name,
+            Template = Encoding.Latin1.GetBytes($@"{{\rtf1\ansi ##Empfaenger##\par Vorlage {name}: {{\field{{\*\fldinst MERGEFIELD Kurzbeschreibung}}{{\fldrslt \'abKurzbeschreibung\'bb}}}}\par}}")
+        };
         for (int level = 0; level <= accounts.Length; level++)
         {
             using var w = new Worker();
-            SmtpAccount Account(string name) => new(w.Uow) { Name = name, Host = "127.0.0.1", Port = w.Port };
-            RichTextMailMergeData Template(string name) => new(w.Uow)
-            {
-                Name = name,
-                Template = Encoding.Latin1.GetBytes($@"{{\rtf1\ansi ##Empfaenger##\par Vorlage {name}: {{\field{{\*\fldinst MERGEFIELD Kurzbeschreibung}}{{\fldrslt \'abKurzbeschreibung\'bb}}}}\par}}")
-            };
-            if (level <= 0) (w.Link.UseSmtpAcount, w.Link.MailTemplate) = (Account(accounts[0]), Template(templates[0]));
-            if (level <= 1) (w.Setting.UseSmtpAcount, w.Setting.MailTemplate) = (Account(accounts[1]), Template(templates[1]));
-            if (level <= 2) (w.Company.UseSmtpAcount, w.Settings.MailTemplate) = (Account(accounts[2]), Template(templates[2]));
+            if (level <= 0) (w.Link.UseSmtpAcount, w.Link.MailTemplate) = (Account(w, accounts[0]), Template(w, templates[0]));
+            if (level <= 1) (w.Setting.UseSmtpAcount, w.Setting.MailTemplate) = (Account(w, accounts[1]), Template(w, templates[1]));
+            if (level <= 2) (w.Company.UseSmtpAcount, w.Settings.MailTemplate) = (Account(w, accounts[2]), Template(w, templates[2]));
             w.Account.DefaultAccount = level <= 3;
             w.Contact(1, "anna@example.com");
             w.Incidence(1001, 1);
@@ -124,23 +128,36 @@ public class MailWorkerTests
             Assert.Contains($"Vorlage {templates[level]}: Drucker defekt", journal.Body);
             Assert.DoesNotContain("«", journal.Body);
         }
+
+        // a workflow's or setting's own account and template do not carry over to the next incidence or setting
+        using var run = new Worker();
+        (run.Link.UseSmtpAcount, run.Link.MailTemplate, run.Setting.UseSmtpAcount) = (Account(run, "Workflow"), Template(run, "Workflow"), Account(run, "Setting"));
+        run.Workflow(8, run.Setting);
+        run.Workflow(9, run.NewSetting(run.Company, run.Settings, 2));
+        run.Contact(1, "anna@example.com");
+        foreach (var workflow in new[] { 7, 8, 9 })
+            run.Incidence(1000 + workflow, 1, new DateTime(2026, 1, workflow), workflow: workflow);
+        await run.Run();
+        Assert.Equal([(1007, "Drucker defekt", "Workflow"), (1008, "Fall 1008", "Setting"), (1009, "Fall 1009", "Standard")],
+            run.Rows<MailJournal>().OrderBy(j => j.IncidenceId).Select(j => (j.IncidenceId, j.Subject, j.SentWithAccount?.Name)));
     }
 
     [Fact]
     public async Task Delivery_into_Postausgangsbuch()
     {
         using var w = new Worker();
-        w.Settings.SaveInPAB = true;
+        (w.Settings.SaveInPAB, w.Settings.OverrideTextBlocknumber) = (true, 2);
+        _ = new Textbausteine(w.Uow) { Mesocomp = "500", Textbausteinnummer = 2, Kurzbeschreibung = "Störung {{Id}}", Textbaustein = @"{\rtf1\ansi ##Empfaenger##\par}" };
         w.Contact(1, "anna@example.com");
         w.Incidence(1001, 1);
         await w.Run();
 
         Assert.Equal(0, w.Smtp.ReceivedEmailCount);
         var pab = Assert.Single(w.Rows<Postausgangsbuch>());
-        Assert.Equal(("anna@example.com", "Fall 1001", "1", 1, 4, "Sehr geehrte Frau Meier,"), (pab.Email, pab.Subject, pab.KeyKonto, pab.Groupkey, pab.Typ, pab.Firstline));
-        var rtf = Encoding.ASCII.GetString(pab.Mesobin!);
+        Assert.Equal(("anna@example.com", "Störung 1001", "1", 1, 4, "Sehr geehrte Frau Meier,"), (pab.Email, pab.Subject, pab.KeyKonto, pab.Groupkey, pab.Typ, pab.Firstline));
+        var rtf = Encoding.Latin1.GetString(pab.Mesobin!);
         Assert.Contains(@"anna@example.com; \par}!!!Trennung!!!", rtf);
-        Assert.Contains(@"\fs20 Fall 1001\par}", rtf);
+        Assert.Contains(@"\fs20 Störung 1001\par}", rtf);
         Assert.True(Assert.Single(w.Rows<MailJournal>()).Sent);
     }
 
@@ -152,13 +169,20 @@ public class MailWorkerTests
         _ = new Benutzer(w.Uow) { Nummer = 2, Name = "Ohne Adresse" };
         w.Contact(1, "anna@example.com");
         w.Incidence(1001, 1).Erstellernummer = 2;
+        // a malformed address of the contact, and of the default contact taken for an incidence without one
+        w.Settings.SendFallBackCustomerDefaultContact = true;
+        w.Contact(3, "carl@@example").Sortierung = -1;
+        w.Incidence(999, 0, new DateTime(2025, 1, 1));
+        w.Incidence(1000, 3, new DateTime(2025, 1, 2));
         await w.Run();
 
-        var journal = Assert.Single(w.Rows<MailJournal>());
-        Assert.False(journal.Sent);
-        Assert.Contains("No Sender Information", journal.Error);
-        Assert.Equal(("anna@example.com", 0), w.Rows<CrmMailjournal>().Select(j => (j.EmailAdresse, j.Erfolgreich)).Single());
-        var mail = Assert.Single(w.Received);
+        var journal = w.Rows<MailJournal>().OrderBy(j => j.IncidenceId).ToList();
+        Assert.Equal([(999, "carl@@example", false), (1000, "carl@@example", false), (1001, "anna@example.com", false)], journal.Select(j => (j.IncidenceId, j.Recipients, j.Sent)));
+        Assert.All(journal.Take(2), j => Assert.Contains("Invalid eMail-Address carl@@example", j.Error));
+        Assert.Contains("No Sender Information", journal[2].Error);
+        Assert.Equal([("anna@example.com", 0), ("carl@@example", 0), ("carl@@example", 0)], w.Rows<CrmMailjournal>().Select(j => (j.EmailAdresse, j.Erfolgreich)).Order());
+        var mail = Assert.Single(w.Received, m => m.Subject.Contains("Fall 1001"));
+        Assert.Equal(3, w.Smtp.ReceivedEmailCount);
         Assert.Equal(("fehler@example.com", "Fehler beim Versand an anna@example.com für Fall 1001 - Drucker defekt"), (mail.To.Mailboxes.Single().Address, mail.Subject));
         Assert.Contains("No Sender Information", mail.HtmlBody);
     }
@@ -173,5 +197,6 @@ public class MailWorkerTests
         Assert.Equal("<p style=\"color:red\">Anlagen:</p><ul style=\"color:red\"><li style=\"color:red\">Rechnung.pdf (PDF, 2 KB)</li></ul><p>Gruß</p>",
             MailTemplateAttachments.ReplaceAnlagenPlaceholderAuto("<p style=\"color:red\">##Anlagen##</p><p>Gruß</p>", files));
         Assert.Equal("<p>Gruß</p>", MailTemplateAttachments.ReplaceAnlagenPlaceholderAuto("<p>##Anlagen##</p><p>Gruß</p>", new Dictionary<string, byte[]>()));
+        Assert.Equal("<p>Gruß</p>Anlagen:<ul><li>Rechnung.pdf (PDF, 2 KB)</li></ul>", MailTemplateAttachments.ReplaceAnlagenPlaceholderAuto("<p>Gruß</p>##Anlagen##", files));
     }
 }

@@ -12,7 +12,7 @@ namespace TalleLix.Extensions
             var jobName = typeof(T).Name;
             var configKey = $"Quartz:{jobName}";
 
-            if (config.GetSection(configKey) == null)
+            if (!config.GetSection(configKey).Exists())
                 return;
 
             var schedulerKey = $"Quartz:{jobName}:scheduler";

@@ -152,7 +152,7 @@ namespace TalleLix.Jobs {
 
                 foreach (var textNode in textNodes.ToList()) {
                     var textParent = textNode.ParentNode;
-                    var container = FindBlockAncestor(textParent) ?? textParent.ParentNode;
+                    var container = FindBlockAncestor(textParent) ?? (textParent.ParentNode?.ParentNode != null ? textParent.ParentNode : textNode);
 
                     if (items.Count == 0) {
                         // Platzhalter entfernen

@@ -172,7 +172,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 									_logger.LogDebug("Attachment {Attachment} using archive file name {ArchiveFileName} with pdf extension", upload.Dateiname, dateiname);
 								}
 							}
-							attachments.Add(dateiname, document.Dateiinhalt);
+							attachments.TryAdd(dateiname, document.Dateiinhalt);
 						}
 						else
 						{
@@ -297,7 +297,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 				mails.Add(mailData, error);
 				if (!IsEmailValid(incidence.AnsprechpartnerKunde?.Emailadresse))
 				{
-					throw new Exception($"Invalid eMail-Address {incidence.AnsprechpartnerKunde?.Emailadresse}",error);
+					mails[mailData] = new Exception($"Invalid eMail-Address {incidence.AnsprechpartnerKunde?.Emailadresse}",error);
 				}
 				counter++;
 			}
@@ -474,7 +474,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 							mails.Add(mailData, error);
 							if (!IsEmailValid(defaultCustomerContact?.Emailadresse))
 							{
-								throw new Exception($"Invalid eMail-Address {defaultCustomerContact?.Emailadresse}",error);
+								mails[mailData] = new Exception($"Invalid eMail-Address {defaultCustomerContact?.Emailadresse}",error);
 							}
 	
 							counter++;
@@ -712,13 +712,13 @@ public class MailsFromIncidence: IMailsFromIncidence
 		   if (string.IsNullOrEmpty(text))
 			   return string.Empty;
 
-		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Tahoma;}}\viewkind4\uc1\pard\f0\fs20 " + text + @"\par}";
+		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Tahoma;}}\viewkind4\uc1\pard\f0\fs20 " + text.Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}") + @"\par}";
 	   }
 
 	   private string ConvertBodyToRtf(MimeMessage message)
 	   {
 		   var body = message.TextBody ?? string.Empty;
-		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Arial;}}\viewkind4\uc1\pard\cf1\highlight2\f0\fs20 " + body + @"\par}";
+		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Arial;}}\viewkind4\uc1\pard\cf1\highlight2\f0\fs20 " + body.Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}") + @"\par}";
 	   }
 
 	   private string ConvertAttachmentToBase64(MimeEntity attachment)
@@ -829,7 +829,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 			Firstline = mailText?.Split(Environment.NewLine)[0], 
 			Datum = DateTime.Now,// Datum und Zeit
 			Groupkey = (mesoUow.Query<Postausgangsbuch>().Max(p => (int?)p.Groupkey) ?? 0) + 1 //Gruppen nummer für mehrere e-mails
-			, Mesocomp = mesocomp, Mesoyear = dataLayer.MesoYear, Mesobin = Encoding.ASCII.GetBytes(ConvertMimeMessageToRtf(mailToSend.ToMimeMessage(smtpAccount)))
+			, Mesocomp = mesocomp, Mesoyear = dataLayer.MesoYear, Mesobin = CodePagesEncodingProvider.Instance.GetEncoding(1252)!.GetBytes(ConvertMimeMessageToRtf(mailToSend.ToMimeMessage(smtpAccount)))
 		};
         await mesoUow.CommitChangesAsync();
 

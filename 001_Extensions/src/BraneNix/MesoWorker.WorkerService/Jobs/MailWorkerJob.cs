@@ -102,7 +102,7 @@ public class MailWorkerJob : IJob
                     }
                 }
 
-                smtpAccount = workflowsetting.UseSmtpAcount ?? smtpAccount;
+                smtpAccount = workflowsetting.UseSmtpAcount ?? company.UseSmtpAcount ?? defaultSmtpAccount;
 
                 _logger.LogDebug("Processing WorkflowSetting {WorkflowSetting} with MailAccount {MailAcccount}", workflowsetting.Name, smtpAccount?.Name);
                 _logger.LogDebug("Fetching Workflows since {FetchDate}", fetchDate);
@@ -144,6 +144,10 @@ public class MailWorkerJob : IJob
                     if (filterConditions.Count > 0)
                     {
                         filterCriterion = " AND (" + string.Join(" OR ", filterConditions) + ")";
+                    }
+                    else
+                    {
+                        filterCriterion = " AND 1 = 0"; // the filter matches nothing
                     }
 
                 }
@@ -244,9 +248,9 @@ public class MailWorkerJob : IJob
                             break;
                         }
 
-                        smtpAccount = workflowsetting.Workflows.Single(w => w.WorkflowNumber == incidence.WorkflowNummer).UseSmtpAcount ?? smtpAccount;
+                        smtpAccount = workflowsetting.Workflows.Single(w => w.WorkflowNumber == incidence.WorkflowNummer).UseSmtpAcount ?? workflowsetting.UseSmtpAcount ?? company.UseSmtpAcount ?? defaultSmtpAccount;
 
-                        mailMergeTemplate = workflowsetting.Workflows.Single(w => w.WorkflowNumber == incidence.WorkflowNummer).MailTemplate ?? mailMergeTemplate;
+                        mailMergeTemplate = workflowsetting.Workflows.Single(w => w.WorkflowNumber == incidence.WorkflowNummer).MailTemplate ?? workflowsetting.MailTemplate ?? workflowsetting.MailSettings.MailTemplate;
 
                         if(smtpAccount == null)
                         {
@@ -263,8 +267,8 @@ public class MailWorkerJob : IJob
                             bool sendMail = !string.IsNullOrEmpty(workflowsetting.MailSettings.RecipientsForErrors);
 
                             bool alreadySent = incidence.Id > 0 ?
-                                _uow.Query<MailJournal>().Any(m => m.IncidenceId == incidence.Id && m.WorkflowNumber == incidence.WorkflowNummer && m.MissingRecipients) :
-                                _uow.Query<MailJournal>().Any(m => m.IncidenceId == 0 && m.StepNumber == incidence.Schrittnummer && m.WorkflowNumber == incidence.WorkflowNummer && m.MissingRecipients);
+                                _uow.Query<MailJournal>().Any(m => m.Company == company && m.IncidenceId == incidence.Id && m.WorkflowNumber == incidence.WorkflowNummer && m.MissingRecipients) :
+                                _uow.Query<MailJournal>().Any(m => m.Company == company && m.IncidenceId == 0 && m.StepNumber == incidence.Schrittnummer && m.WorkflowNumber == incidence.WorkflowNummer && m.MissingRecipients);
 
                             if (sendMail && !alreadySent)
                             {
