@@ -18,7 +18,6 @@ namespace WinLineServerClient;
 public partial class WinLineServerSession : IWinLineServerSession
 {
     private string _sessionId = "";
-    private readonly Guid _guid = Guid.NewGuid();
 
     /// <summary>
     /// Initializes a new instance of the <see cref="WinLineServerSession"/> class for an existing session identifier.
