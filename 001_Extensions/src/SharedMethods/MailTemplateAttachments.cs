@@ -186,8 +186,7 @@ namespace TalleLix.Jobs {
 
                         var extra = BuildMeta(item, culture);
                         if (!string.IsNullOrEmpty(extra)) {
-                            var metaText = doc.CreateTextNode(extra);
-                            li.AppendChild(metaText);
+                            li.AppendChild(doc.CreateTextNode(extra));
                         }
 
                         ul.AppendChild(li);

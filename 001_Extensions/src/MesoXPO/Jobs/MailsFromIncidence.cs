@@ -72,8 +72,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 			serverDocument.LoadDocument(mailMergeTemplate.Template);
 				// 2) MailMerge – eine Seite (ein Datensatz)
 			MailMergeOptions mergeOptions = serverDocument.Document.CreateMailMergeOptions();
-			var data = new List<CrmIncidencesUndSchritte> { incidence };
-			mergeOptions.DataSource = data;
+			mergeOptions.DataSource = new List<CrmIncidencesUndSchritte> { incidence };
 			var ms = new MemoryStream();
 			serverDocument.BeforeExport += (s, e) =>
 			{
@@ -88,8 +87,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 			};
 			serverDocument.MailMerge(mergeOptions, ms, DocumentFormat.Html);
 			ms.Seek(0,SeekOrigin.Begin);
-			var reader = new StreamReader(ms);
-			mailText = await reader.ReadToEndAsync();
+			mailText = await new StreamReader(ms).ReadToEndAsync();
 			
 		}
 		else
@@ -101,9 +99,8 @@ public class MailsFromIncidence: IMailsFromIncidence
 			{
 				_logger.LogDebug("Using Textbaustein {Textbaustein}", nummerTextbaustein);
 				var textBaustein = incidence.Session.Query<Textbausteine>().Single(t => t.Textbausteinnummer == nummerTextbaustein);
-				var rtf = textBaustein.Textbaustein;
 				using var documentserver = new RichEditDocumentServer();
-				documentserver.RtfText = rtf;
+				documentserver.RtfText = textBaustein.Textbaustein;
 				mailText = documentserver.HtmlText;
 				_logger.LogDebug("Using Textbaustein Subject: {Subject}", textBaustein.Kurzbeschreibung);
 				subject = ReplaceVariables(textBaustein.Kurzbeschreibung ?? subject, incidence,_sysUow);
@@ -405,7 +402,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 				}
 			}
 		}
-		bool pabNichtVersendet = false;
+		bool keineEmpfaenger = false;
 		if (counter == 0)
 		{
 			_logger.LogWarning("No valid Customer Mail Recipients found for Incidence {Incidence}", incidence.Id);
@@ -485,7 +482,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 			}
 			if (counter == 0)
 			{
-				pabNichtVersendet = true;
+				keineEmpfaenger = true;
 			}
 		}
 
@@ -553,12 +550,12 @@ public class MailsFromIncidence: IMailsFromIncidence
 		// An Vertreter senden
 		if (workflowMailSettings.SendToSalesRep&&incidence.Vertreter > 0)
 		{
-			string empfaenger = mailText.Replace("##Empfaenger##", incidence.Vertreterstamm?.Vertretername ?? "");
+			string mailTextVertreter = mailText.Replace("##Empfaenger##", incidence.Vertreterstamm?.Vertretername ?? "");
 			if (incidence.Vertreterstamm?.EMail != null)
 			{
 				MailData mailData = new MailData(
 					[incidence.Vertreterstamm?.EMail],
-					subject, empfaenger,
+					subject, mailTextVertreter,
 					displayMailAddress, displayMailName,
 					replyTo, replyToDisplay,
 					staticRecipientsBcc,
@@ -572,10 +569,10 @@ public class MailsFromIncidence: IMailsFromIncidence
 		{
 			foreach (var toAddress in staticRecipientsTo)
 			{
-				string empfaenger = mailText.Replace("##Empfaenger##", "Sehr geehrte Damen und Herren,");
+				string mailTextStatisch = mailText.Replace("##Empfaenger##", "Sehr geehrte Damen und Herren,");
 				MailData mailData = new MailData(
 					[toAddress],
-					subject, empfaenger,
+					subject, mailTextStatisch,
 					displayMailAddress, displayMailName,
 					replyTo, replyToDisplay,
 					staticRecipientsBcc,
@@ -607,7 +604,7 @@ public class MailsFromIncidence: IMailsFromIncidence
 				mails[mailToSend] = e;
 			}
 		}
-		return (mails,pabNichtVersendet);
+		return (mails,keineEmpfaenger);
 	}
 	
     private static Dictionary<string, byte[]> EmbedImages(string html,SystemUnitOfWork sysUow)
@@ -799,14 +796,13 @@ public class MailsFromIncidence: IMailsFromIncidence
         var dataLayer = _sysUow.GetMesoObjectLayer(mesocomp, 0);
 		using var mesoUow = dataLayer.GetDataUnitOfWork();
 		
-		string mailText, mailRtf;
+		string mailText;
 		using (var converter = new RichEditDocumentServer())
 		{
 			converter.HtmlText = mailToSend.Body;
-			mailRtf = converter.RtfText;
 			mailText = converter.Text;
 		}
-		Postausgangsbuch ohne = new Postausgangsbuch(mesoUow)
+		Postausgangsbuch eintrag = new Postausgangsbuch(mesoUow)
 		{
 			Key = PostausgangsEintragsnummer,// Sonderbuchungsnummer
 			KeyKonto = mailToSend.ContactId?.ToString()??"0", 
@@ -841,14 +837,12 @@ public class MailsFromIncidence: IMailsFromIncidence
 		   {
 			   return false;
 		   }
-		   var emailValidator = new EmailAddressAttribute();
-		   return emailValidator.IsValid(mailAddress);
+		   return new EmailAddressAttribute().IsValid(mailAddress);
 	   }
 
 	   private bool HatDateiendung(string dateiname)
 	   {
-		   string extension=Path.GetExtension(dateiname);
-		   return !string.IsNullOrEmpty(extension);
+		   return !string.IsNullOrEmpty(Path.GetExtension(dateiname));
 	   }
 	   private static string FormatValue(object? value, string? fmt, IFormatProvider provider)
 	   {

@@ -38,8 +38,7 @@ public class MailWorkerJob : IJob
     {
         _logger.LogInformation("Excuting MailWorker");
 
-        var sqlBuilder = new SqlConnectionStringBuilder(_configuration.GetConnectionString("ConnectionString"));
-        string databaseName = sqlBuilder.InitialCatalog;
+        string databaseName = new SqlConnectionStringBuilder(_configuration.GetConnectionString("ConnectionString")).InitialCatalog;
         var winlinePath = _configuration.GetValue<string>("WinLineSettings:WinlinePath");
 
         var defaultSmtpAccount = _uow.Query<SmtpAccount>().FirstOrDefault(s => s.DefaultAccount);
@@ -183,8 +182,8 @@ public class MailWorkerJob : IJob
 
                 _logger.LogDebug("SQL: {Sql}", sql);
 
-                var incidentsQuery = ((Session)mesoUow)
-                    .GetObjectsByKeyFromQuery(((Session)mesoUow).DataLayer.Dictionary.GetClassInfo(typeof(CrmIncidencesUndSchritte)), true, sql);
+                var incidentsQuery = mesoUow
+                    .GetObjectsByKeyFromQuery(mesoUow.DataLayer.Dictionary.GetClassInfo(typeof(CrmIncidencesUndSchritte)), true, sql);
 
                 var incidents = incidentsQuery.Cast<CrmIncidencesUndSchritte>().ToList();
 
@@ -258,8 +257,6 @@ public class MailWorkerJob : IJob
                         }
                         var mailResult = await _mailsFromIncidence.CreateMailsFromIncidence(smtpAccount, incidence, workflowsetting.MailSettings, mailMergeTemplate, winlinePath);
 
-                        SmtpAccount? accountUsed = smtpAccount;
-
                         if (mailResult.MissingRecipients)
                         {
                             _logger.LogWarning("No recipients were found for {IncidenceId}-{StepNr}", incidence.Id, incidence.Schrittnummer);
@@ -301,7 +298,7 @@ public class MailWorkerJob : IJob
                                 Body = result.Key.Body,
                                 Sent = result.Value == null,
                                 Error = result.Value?.ToString(),
-                                SentWithAccount = accountUsed
+                                SentWithAccount = smtpAccount
                             }
                             select result)
                         {
@@ -317,7 +314,7 @@ public class MailWorkerJob : IJob
                             }
                             
                         
-                            await _mailsFromIncidence.ProtokolliereMailversand(incidence, accountUsed, workflowsetting.MailSettings, result.Key.To.ToArray(), result.Value);
+                            await _mailsFromIncidence.ProtokolliereMailversand(incidence, smtpAccount, workflowsetting.MailSettings, result.Key.To.ToArray(), result.Value);
                         }
                     }
                 }
