@@ -247,15 +247,14 @@ public class MailWorkerJob : IJob
                             break;
                         }
 
-                        smtpAccount = workflowsetting.Workflows.Single(w => w.WorkflowNumber == incidence.WorkflowNummer).UseSmtpAcount ?? workflowsetting.UseSmtpAcount ?? company.UseSmtpAcount ?? defaultSmtpAccount;
-
-                        mailMergeTemplate = workflowsetting.Workflows.Single(w => w.WorkflowNumber == incidence.WorkflowNummer).MailTemplate ?? workflowsetting.MailTemplate ?? workflowsetting.MailSettings.MailTemplate;
+                        var workflowLink = workflowsetting.Workflows.Single(w => w.WorkflowNumber == incidence.WorkflowNummer);
+                        smtpAccount = workflowLink.UseSmtpAcount ?? workflowsetting.UseSmtpAcount ?? company.UseSmtpAcount ?? defaultSmtpAccount;
 
                         if(smtpAccount == null)
                         {
                             throw new MissingSmtpAccounException();
                         }
-                        var mailResult = await _mailsFromIncidence.CreateMailsFromIncidence(smtpAccount, incidence, workflowsetting.MailSettings, mailMergeTemplate, winlinePath);
+                        var mailResult = await _mailsFromIncidence.CreateMailsFromIncidence(smtpAccount, incidence, workflowsetting.MailSettings, workflowLink.MailTemplate ?? mailMergeTemplate, winlinePath);
 
                         if (mailResult.MissingRecipients)
                         {
