@@ -709,14 +709,16 @@ public class MailsFromIncidence: IMailsFromIncidence
 		   if (string.IsNullOrEmpty(text))
 			   return string.Empty;
 
-		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Tahoma;}}\viewkind4\uc1\pard\f0\fs20 " + text.Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}") + @"\par}";
+		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Tahoma;}}\viewkind4\uc1\pard\f0\fs20 " + EscapeRtf(text) + @"\par}";
 	   }
 
 	   private string ConvertBodyToRtf(MimeMessage message)
 	   {
 		   var body = message.TextBody ?? string.Empty;
-		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Arial;}}\viewkind4\uc1\pard\cf1\highlight2\f0\fs20 " + body.Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}") + @"\par}";
+		   return @"{\rtf1\ansi\ansicpg1252\deff0\nouicompat\deflang1031{\fonttbl{\f0\fnil\fcharset0 Arial;}}\viewkind4\uc1\pard\cf1\highlight2\f0\fs20 " + EscapeRtf(body) + @"\par}";
 	   }
+
+	   private static string EscapeRtf(string text) => text.Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}");
 
 	   private string ConvertAttachmentToBase64(MimeEntity attachment)
 	   {
